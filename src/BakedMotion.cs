@@ -40,7 +40,7 @@ namespace Jalrotec
             bones[6].TransformPoint(rightPalm) - bones[6].TransformVector(rightAxis) * gripSpacing) / model.lossyScale.x : 0f;
 
         public BakedMotion(Transform root, string resource, string[] strikes, string guard, string[] extras,
-            string bladeMesh)
+            string bladeMesh = null)
         {
             model = root;
             modelScale = model.localScale;

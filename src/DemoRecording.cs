@@ -294,7 +294,7 @@ namespace Jalrotec
                 input.Light = inRange && !input.Heavy;
                 // A winding-up upper-stance attack within 4 units, or 10 for a boss, makes the
                 // fighter dash away instead of attacking.
-                var danger = enemy.Windup > 0 && enemy.Stance == Stance.Upper &&
+                var danger = enemy.Windup > 0 && enemy.Stance == Stance.Hard &&
                              distance < (enemy.Boss ? 10 : 4);
                 if (danger)
                 {

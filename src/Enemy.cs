@@ -175,12 +175,12 @@ namespace Jalrotec
                 else { Stance = Stance.Hard; ActionName = "박치기 돌진"; Windup = .9f; attackPoint = Game.Hero.Position; ShowWarning(1.8f); }
                 return;
             }
-            if (dist < (Mini ? 6 : Kind == EnemyKind.Zombie ? 3.1f : 2.5f) && Cooldown <= 0 && Game.Acquire(this))
+            if (dist < (Mini ? 6 : Kind == EnemyKind.Ghoul ? 3.1f : 2.5f) && Cooldown <= 0 && Game.Acquire(this))
             {
                 attackPoint = Game.Hero.Position;
                 // A zombie uses its bite (pattern 1) only after 6 seconds without one. Resetting
                 // specialClock below starts that wait again.
-                Pattern = Mini ? (Pattern + 1) % 2 : (Kind == EnemyKind.Zombie && specialClock > 6f ? 1 : 0);
+                Pattern = Mini ? (Pattern + 1) % 2 : (Kind == EnemyKind.Ghoul && specialClock > 6f ? 1 : 0);
                 if (Pattern == 1) specialClock = 0;
                 ActionName = Mini ? (Pattern == 0 ? "급강하" : "돌 파편") : (Kind == EnemyKind.Skeleton ? "방패 밀치기" : (Pattern == 1 ? "독 물어뜯기" : "할퀴기"));
                 // dives, shield bashes and bites read as Hard; the rest swing Swift
@@ -189,8 +189,8 @@ namespace Jalrotec
                 ShowWarning(Mini ? 1.8f : 1.15f);
                 return;
             }
-            float speed = Mini ? 3.5f : Kind == EnemyKind.Zombie ? 2.5f : 1.7f;
-            if (Kind == EnemyKind.Zombie && HP < MaxHP * .2f) speed *= 1.5f;
+            float speed = Mini ? 3.5f : Kind == EnemyKind.Ghoul ? 2.5f : 1.7f;
+            if (Kind == EnemyKind.Ghoul && HP < MaxHP * .2f) speed *= 1.5f;
             var dir = toward2.normalized;
             // When too close, or when every attack token is taken, the enemy circles at 40% speed
             // instead of closing in. Id parity picks the direction so crowds spread both ways.
@@ -253,7 +253,7 @@ namespace Jalrotec
                 // Both checks must pass. The hero must still be near the enemy and near the point
                 // marked at windup, so stepping out of the telegraph avoids the hit.
                 if (Vector3.Distance(Position, Game.Hero.Position) < 3f && Vector3.Distance(attackPoint, Game.Hero.Position) < 1.75f)
-                    Game.Hero.TakeHit(Kind == EnemyKind.Skeleton ? 13 : Pattern == 1 ? 17 : 10, Position, Kind == EnemyKind.Zombie && Pattern == 1, Stance, Kind == EnemyKind.Zombie && Pattern == 1 ? 4 : 0);
+                    Game.Hero.TakeHit(Kind == EnemyKind.Skeleton ? 13 : Pattern == 1 ? 17 : 10, Position, Kind == EnemyKind.Ghoul && Pattern == 1, Stance, Kind == EnemyKind.Ghoul && Pattern == 1 ? 4 : 0);
                 Game.Effects.Slash(Position + Vector3.up, transform.forward, 1.6f, new Color(.85f, .3f, .2f), false);
             }
             // An explosive minion leaves a hazard and dies after its first attack, whatever that

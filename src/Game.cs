@@ -463,7 +463,7 @@ namespace Jalrotec
                     float center = Mathf.Clamp(Hero.Position.x, arena.Entry + 2f, arena.Exit - 2f);
                     Ambush(EnemyKind.Ghoul, center - 3.5f, -1f);
                     Ambush(EnemyKind.Skeleton, center + 3.5f, 1f);
-                    if (Rules.Difficulty != Difficulty.Easy) Ambush(EnemyKind.Ghoul, center + 1.5f, -1f);
+                    if (Rules.Difficulty != Difficulty.Begin) Ambush(EnemyKind.Ghoul, center + 1.5f, -1f);
                     Notify(arena.Name + " · 담을 넘어 들어온다", 4f);
                     Sound.Growl();
                     Shake = 0.22f;

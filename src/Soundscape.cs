@@ -24,6 +24,10 @@ namespace Jalrotec
         public StoryVoice NarrationSection{get;private set;}
         public static readonly string[] ArrivalLines={"버스에서 내리자, 차가운 안개가 발목을 감쌌다.","불 꺼진 거리 끝에서, 무언가 움직였다."};
         /// <summary>
+        /// The arrival line the narration speaks at this opening time; empty before NarrationStart.
+        /// </summary>
+        public static string ArrivalText(float openingTime)=>openingTime<NarrationStart?"":ArrivalLines[openingTime<NarrationSecond?0:1];
+        /// <summary>
         /// Unity's overloaded bool on Object counts destroyed or missing clips as absent, so both
         /// arrival lines must have loaded.
         /// </summary>
@@ -173,7 +177,7 @@ namespace Jalrotec
             if(music)music.volume=Mathf.Lerp(music.volume,silence>0?0:NarrationDucksMusic?.035f:Game.Mode==GameMode.Playing?.2f:.12f,Time.unscaledDeltaTime*8);
         }
         void Play(AudioClip c,float pitch=1){if(Game.Testing||!sfx||!c)return;sfx.pitch=pitch;sfx.PlayOneShot(c,.6f);}        
-        public void Swing(int character,bool heavy){Play(swing,heavy?.75f:1+character*.12f);}
+        public void Swing(int character,bool heavy=false){Play(swing,heavy?.75f:1+character*.12f);}
         public void Hit(int character,bool heavy){PlayBank(character==0?(heavy?"BladeHeavy":"Blade"):(heavy?"BodyHeavy":"Body"),hit,heavy?.92f:1.04f,heavy?.85f:.7f);}
         public void Dash() { Play(dash); }
         public void Block() { PlayBank("Block",block,1,.72f); }

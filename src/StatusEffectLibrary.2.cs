@@ -1,11 +1,14 @@
 using UnityEngine;
 // Imported from Prefabs/Status Effects/*. These are continuous managed VFX.
+namespace Jalrotec
+{
 [CreateAssetMenu(menuName="C.L.A.W/Status Effects")]
-public class StatusEffectLibrary : ScriptableObject
+public partial class StatusEffectLibrary : ScriptableObject
 {
     /// <summary>
     /// Looked up by slot in ImportedStatusEffects.Tick; counter is stored but that code uses buff
     /// for both strength and counter.
     /// </summary>
-    public GameObject poison, stun, buff, heal, counter;
+    public GameObject counter;
+}
 }

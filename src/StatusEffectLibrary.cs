@@ -5,7 +5,7 @@ namespace Jalrotec
     /// <summary>
     /// Holds status effect prefabs by name and as a full list.
     /// </summary>
-    public sealed class StatusEffectLibrary : ScriptableObject
+    public sealed partial class StatusEffectLibrary : ScriptableObject
     {
         public GameObject poison,stun,buff,heal;public GameObject[] all;
     }
