@@ -105,7 +105,6 @@ namespace UnityEngine
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-        public float sqrMagnitude => x * x + y * y + z * z + w * w;
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
         public override string ToString() =>
@@ -424,8 +423,11 @@ namespace UnityEngine
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
         /// <summary>Approximate equality, as for Vector4: squared difference below about 1e-10.</summary>
-        public static bool operator ==(Color a, Color b) =>
-            new Vector4(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a).sqrMagnitude < 9.99999944E-11f;
+        public static bool operator ==(Color a, Color b)
+        {
+            float dr = a.r - b.r, dg = a.g - b.g, db = a.b - b.b, da = a.a - b.a;
+            return dr * dr + dg * dg + db * db + da * da < 9.99999944E-11f;
+        }
         public static bool operator !=(Color a, Color b) => !(a == b);
         public override bool Equals(object o) => o is Color c && r.Equals(c.r) && g.Equals(c.g) && b.Equals(c.b) && a.Equals(c.a);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);

@@ -170,7 +170,8 @@ namespace UnityEngine
         internal override void Dispose()
         {
             if (destroyed) return;
-            foreach (var child in transform.children.ToArray()) child.gameObject.Dispose();
+            var t = transform; // the Transform leaves the component list with the others below
+            foreach (var child in t.children.ToArray()) child.gameObject.Dispose();
             bool live = activeInHierarchy;
             foreach (var c in components.ToArray())
             {
@@ -178,7 +179,7 @@ namespace UnityEngine
                 if (c is Behaviour d && d.started >= 0) d.Send("OnDestroy");
                 c.Dispose();
             }
-            transform.SetParent(null, false);
+            t.SetParent(null, false);
             base.Dispose();
             PlayerLoop.Unregister(this);
         }

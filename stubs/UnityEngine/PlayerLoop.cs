@@ -146,7 +146,7 @@ namespace UnityEngine
         internal static void Begin() { if (!clock.IsRunning) clock.Start(); frameStart = Clock; }
         internal static void Tick()
         {
-            Begin();
+            if (!clock.IsRunning) Begin(); // Begin would reset frameStart and zero the frame's delta
             float now = Clock;
             unscaledDeltaTime = frameCount == 0 ? 0.02f : Mathf.Max(0f, now - frameStart);
             frameStart = now; unscaledTime = now;

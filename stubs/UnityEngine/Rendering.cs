@@ -433,6 +433,7 @@ namespace UnityEngine
         internal override void CopyInto() { base.CopyInto(); points = (Vector3[])points.Clone(); }
     }
 
+    [RequireComponent(typeof(MeshRenderer))] // as Unity's TextMesh, which draws through its MeshRenderer
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";

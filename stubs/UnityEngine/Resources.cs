@@ -1,8 +1,9 @@
 // Stand-in for Unity's Resources. It is not Unity: it reads the project's blank placeholder art,
 // one plain-text JSON file an asset under Assets/Resources (shaders under Assets/Shaders), by the
 // file's ending: .prefab a GameObject hierarchy, .anim an animation clip, .audio a silent clip,
-// .texture a flat texture, .font a font, .asset a ScriptableObject. The same asset comes back as the
-// same object; a missing path or another type gives null or an empty array.
+// .texture a flat texture, .font a font, .mat a material that several prefabs share, .asset a
+// ScriptableObject. The same asset comes back as the same object; a missing path or another type
+// gives null or an empty array.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +18,7 @@ namespace UnityEngine
     {
         static string root;
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
-        static readonly string[] endings = { ".prefab", ".anim", ".audio", ".texture", ".font", ".asset" };
+        static readonly string[] endings = { ".prefab", ".anim", ".audio", ".texture", ".font", ".mat", ".asset" };
 
         /// <summary>The Assets folder: UNITY_ASSETS, else the nearest Assets folder above the working directory or the program.</summary>
         public static string Root
@@ -72,6 +73,7 @@ namespace UnityEngine
                     asset = AudioClip.Deferred(name, (int)(Number(e, "length", 1f) * rate), channels, rate); break;
                 case ".texture": asset = new Texture2D((int)Number(e, "width", 4), (int)Number(e, "height", 4)) { name = name, fill = ColorOf(e, "color", Color.white) }; break;
                 case ".font": asset = new Font { name = name, material = MaterialOf(e.TryGetProperty("material", out var m) ? m : default, name + " material") }; break;
+                case ".mat": asset = MaterialOf(e, name); break;
                 case ".asset": asset = Scriptable(e, name); break;
             }
             return loaded[file] = asset;
@@ -105,13 +107,28 @@ namespace UnityEngine
             m.color = ColorOf(e, "color", Color.white);
             return m;
         }
-        static Material[] Materials(JsonElement c) => c.TryGetProperty("materials", out var list) ? list.EnumerateArray().Select(x => MaterialOf(x, "Material")).ToArray() : new Material[0];
+        // A material is written in place, or named by the Resources path of a shared .mat placeholder.
+        static Material[] Materials(JsonElement c) => c.TryGetProperty("materials", out var list) ? list.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? Reference(x, typeof(Material)) as Material : MaterialOf(x, "Material")).ToArray() : new Material[0];
 
-        // A mesh is a box ({"box": size, "center": c}) or explicit "vertices"/"triangles"; "bone" or "bones" weight its vertices.
+        // A mesh is a box ({"box": size, "center": c}), a list of such boxes ("parts", each with its
+        // own "bone" and "submesh") or explicit "vertices"/"triangles"; "bone" or "bones" weight its vertices.
         static Mesh MeshOf(JsonElement e, string name)
         {
             Mesh mesh;
-            if (e.TryGetProperty("vertices", out var vs))
+            if (e.TryGetProperty("parts", out var boxes))
+            {
+                var v = new List<Vector3>(); var bones = new List<int>(); var groups = new List<List<int>>();
+                foreach (var part in boxes.EnumerateArray())
+                {
+                    var box = Mesh.Box(VectorOf(part, "box", Vector3.one)); var center = VectorOf(part, "center", Vector3.zero); int k = (int)Number(part, "submesh", 0);
+                    while (groups.Count <= k) groups.Add(new List<int>());
+                    groups[k].AddRange(box.triangles.Select(i => i + v.Count));
+                    v.AddRange(box.vertices.Select(p => p + center)); bones.AddRange(Enumerable.Repeat((int)Number(part, "bone", 0), box.vertexCount));
+                }
+                mesh = new Mesh { vertices = v.ToArray() }; mesh.boneIndices = bones.ToArray();
+                for (int i = 0; i < groups.Count; i++) mesh.SetTriangles(groups[i].ToArray(), i);
+            }
+            else if (e.TryGetProperty("vertices", out var vs))
             {
                 mesh = new Mesh { vertices = vs.EnumerateArray().Select(V).ToArray() };
                 mesh.triangles = e.TryGetProperty("triangles", out var ts) ? ts.EnumerateArray().Select(x => x.GetInt32()).ToArray() : new int[0];
