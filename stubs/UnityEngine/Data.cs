@@ -31,10 +31,11 @@ namespace UnityEngine
 
         static IEnumerable<FieldInfo> Fields(Type type)
         {
+            // Base class fields first, each class's in declaration order.
             var list = new List<FieldInfo>();
             for (var t = type; t != null && t != typeof(object); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null) && Serializable(f.FieldType)) list.Insert(0, f);
+                list.InsertRange(0, Array.FindAll(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly),
+                    f => !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null) && Serializable(f.FieldType)));
             return list;
         }
         static bool Serializable(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || (t.IsArray && t.GetArrayRank() == 1 && Serializable(t.GetElementType()))
@@ -46,7 +47,10 @@ namespace UnityEngine
             switch (value)
             {
                 case null: s.Append("null"); return;
-                case string text: s.Append(JsonSerializer.Serialize(text)); return;
+                case string text:
+                    s.Append('"');
+                    foreach (var ch in text) s.Append(ch == '"' ? "\\\"" : ch == '\\' ? "\\\\" : ch == '\n' ? "\\n" : ch < ' ' ? "\\u" + ((int)ch).ToString("x4") : ch.ToString());
+                    s.Append('"'); return;
                 case bool b: s.Append(b ? "true" : "false"); return;
                 case float f: s.Append(f.ToString("R", CultureInfo.InvariantCulture)); return;
                 case double d: s.Append(d.ToString("R", CultureInfo.InvariantCulture)); return;
