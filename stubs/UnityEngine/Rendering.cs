@@ -178,6 +178,13 @@ namespace UnityEngine
         {
             int channels = format == TextureFormat.RGB24 ? 3 : 4;
             var data = new byte[width * height * channels];
+            if (pixels == null)
+            {
+                // One colour: write one pixel, then double the filled span until the buffer is full.
+                Color32 f = fill; data[0] = f.r; data[1] = f.g; data[2] = f.b; if (channels == 4) data[3] = f.a;
+                for (int done = channels; done < data.Length; done *= 2) Array.Copy(data, 0, data, done, Math.Min(done, data.Length - done));
+                return data;
+            }
             for (int i = 0, n = width * height; i < n; i++)
             {
                 Color32 c = pixels == null ? fill : pixels[i];

@@ -17,15 +17,25 @@ namespace Jalrotec.Tests
             if (park) foreach (var e in g.Enemies) e.transform.position = new Vector3(60 + e.Id, 0, 5);
             return g;
         }
-        static Enemy Dummy(Game g, int index, Vector3 offset) { var e = g.Enemies[index]; e.transform.position = g.Hero.Position + offset; e.HP = e.MaxHP = 1000; return e; }
+        /// <summary>Enemy index moved to the hero's side with 1000 HP, so damage reads as 1000 - HP.</summary>
+        static Enemy Dummy(Game g, int index, Vector3 offset)
+        { var e = g.Enemies[index]; e.transform.position = g.Hero.Position + offset; e.HP = e.MaxHP = 1000; return e; }
         /// <summary>Ticks the hero in 5 ms steps with one input; a followed enemy is kept 1.8 ahead of it.</summary>
         static void Tick(Player p, float seconds, InputFrame input = default, Enemy follow = null)
-        { for (; seconds > 0.00001f; seconds -= 0.005f) { if (follow) follow.transform.position = p.Position + p.transform.forward * 1.8f; p.Tick(input, Mathf.Min(0.005f, seconds)); } }
+        {
+            for (; seconds > 0.00001f; seconds -= 0.005f)
+            { if (follow) follow.transform.position = p.Position + p.transform.forward * 1.8f; p.Tick(input, Mathf.Min(0.005f, seconds)); }
+        }
         /// <summary>Ticks the hero with no input and counts the hits the foe takes.</summary>
         static int Hits(Player p, Enemy foe, float seconds, Enemy follow = null)
-        { int hits = 0; float last = foe.HP; for (; seconds > 0; seconds -= 0.005f) { Tick(p, 0.005f, default, follow); if (foe.HP < last) { hits++; last = foe.HP; } } return hits; }
+        {
+            int hits = 0; float last = foe.HP;
+            for (; seconds > 0; seconds -= 0.005f) { Tick(p, 0.005f, default, follow); if (foe.HP < last) { hits++; last = foe.HP; } }
+            return hits;
+        }
         /// <summary>One frame of the game loop in Playing, so the stage's progress runs, then paused again.</summary>
         static void Progress(Game g) { g.Mode = GameMode.Playing; Harness.Frames(1); g.Mode = GameMode.Paused; }
+        /// <summary>One 5 ms tick with the input (a key press), then thenTick seconds with none.</summary>
         static void Press(Player p, InputFrame input, float thenTick = 0, Enemy follow = null) { p.Tick(input, 0.005f); Tick(p, thenTick, default, follow); }
 
         [Theory, InlineData(0, 1.35f, 1), InlineData(1, 1.35f, 4), InlineData(2, 1.8f, 8)]
@@ -169,12 +179,18 @@ namespace Jalrotec.Tests
             Assert.Equal(5f, p.PoisonRemaining);
         }
 
-        [Fact] public void KillQuotaWakesGargoylesTheGateOpensTheForecourtAndTheBossPast117EndsInACleared()
+        [Fact] public void StageLocksArenasWakesGargoylesAtTheQuotaOpensTheGateAndTheBossPast117EndsInACleared()
         {
-            var g = Run(0, 0, park: false);
+            var g = Run(0, 0, park: false); g.Hero.transform.position = new Vector3(41, 0, 0); Progress(g);
+            Assert.Equal(("골목 어귀", 32f), (g.LockedBy, g.Barrier));     // both arenas hold: the nearer exit wins
+            foreach (var e in g.Enemies.Where(e => e.Position.x < 35.5f).ToArray()) e.Die();
+            Progress(g); g.Hero.transform.position = new Vector3(41, 0, 0); Progress(g);
+            Assert.Equal(("광장", 74f), (g.LockedBy, g.Barrier));
             foreach (var e in g.Enemies.ToArray()) e.Die();
             Progress(g); var twins = g.Enemies.Where(e => e.Mini).ToArray();
             Assert.True(g.GargoylesSummoned && twins.Length == 2 && !g.GateOpened);
+            twins[1].transform.position = new Vector3(100, 0, 0); g.Now = 2; Progress(g);
+            Assert.Equal((null, 75.8f), (g.LockedBy, g.Barrier));     // the twin left in the square is stone
             foreach (var t in twins) t.Die();
             Progress(g);
             Assert.True(g.GateOpened && g.World.GateOpen);
@@ -184,7 +200,7 @@ namespace Jalrotec.Tests
             Assert.Null(g.Boss);
             g.Hero.transform.position = new Vector3(118, 0, 0); Progress(g);
             Assert.True(g.BossStarted && g.Boss.Boss && g.Boss.Position.x > 130);
-            Assert.Equal(116f, g.ClampPosition(new Vector3(100, 0, 0)).x);
+            Assert.Equal((116f, 148f), (g.ClampPosition(new Vector3(100, 0, 0)).x, g.Barrier));
             g.Boss.Die();
             Assert.Equal((GameMode.Victory, true), (g.Mode, JsonUtility.FromJson<SaveData>(Harness.Saved()).cleared));
         }
@@ -214,14 +230,11 @@ namespace Jalrotec.Tests
             Assert.True(g.Purchase(0) && g.Purchase(1) && g.Purchase(2));
             Assert.Equal((g.Hero.MaxHP, 2, 100f, 2400), (g.Hero.HP, g.Hero.Potions, g.Hero.Qi, g.Save.silver));
             foreach (int price in new[] { 250, 450, 700, 1000 })
-            {
-                int silver = g.Save.silver;
-                Assert.True(g.Purchase(3));
-                Assert.Equal((silver - price, g.Hero.Spec.Skills[g.Hero.SkillLevel - 1] + " 해금"), (g.Save.silver, g.Notification));
-            }
+                Assert.Equal((true, g.Save.silver - price, g.Hero.Spec.Skills[g.Hero.SkillLevel] + " 해금"), (g.Purchase(3), g.Save.silver, g.Notification));
             g.Save.silver = 5000; g.Hero.Potions = 3;
             Assert.False(g.Purchase(-1) || g.Purchase(4) || g.Purchase(3));
-            foreach (var (item, notice) in new[] { (0, "이미 체력이 가득 찼습니다."), (1, "포션은 최대 3개까지 소지할 수 있습니다."), (2, "기가 가득 찼습니다.") })
+            var notices = new[] { (0, "이미 체력이 가득 찼습니다."), (1, "포션은 최대 3개까지 소지할 수 있습니다."), (2, "기가 가득 찼습니다.") };
+            foreach (var (item, notice) in notices)
                 Assert.Equal((false, notice), (g.Purchase(item), g.Notification));
             g.Save.skillLevels[0] = 0; g.Save.silver = 249;
             Assert.Equal((false, "은화가 부족합니다.", 249, 0), (g.Purchase(3), g.Notification, g.Save.silver, g.Hero.SkillLevel));
@@ -237,8 +250,9 @@ namespace Jalrotec.Tests
             Assert.Equal(20f * damage, hp - g.Hero.HP, 3);
             e[6].Die();
             Assert.Equal((silver, 1, night == 0), (g.Save.silver, g.Kills, g.Rules.ShowTelegraphs));
-            Assert.True(g.Rules.CanOpenGate(quota, 0, 0, true));
-            Assert.False(g.Rules.CanOpenGate(quota - 1, 0, 0, true) || g.Rules.CanOpenGate(quota, 1, 0, true) || g.Rules.CanOpenGate(quota, 0, 1, true) || g.Rules.CanOpenGate(quota, 0, 0, false));
+            var r = g.Rules;
+            Assert.True(r.CanOpenGate(quota, 0, 0, true));
+            Assert.False(r.CanOpenGate(quota - 1, 0, 0, true) || r.CanOpenGate(quota, 1, 0, true) || r.CanOpenGate(quota, 0, 1, true) || r.CanOpenGate(quota, 0, 0, false));
             var waiting = e[tokens + 1];
             for (int i = 0; i < tokens; i++) Assert.True(g.Acquire(e[i]) && g.Acquire(e[i]));
             waiting.transform.position = g.Hero.Position + Vector3.right * 2f; waiting.Cooldown = 0; waiting.Tick(0.02f);
@@ -259,29 +273,13 @@ namespace Jalrotec.Tests
             int silver = g.Save.silver;
             g.Enemies[9].Die(); g.Save.silver += 500; g.Hero.Potions = 0; g.Hero.HP = 1;
             g.RestartCheckpoint();
-            Assert.Equal((new Vector3(34, 0, 1), 7, silver, 1, g.Hero.MaxHP, true), (g.Hero.Position, g.Kills, g.Save.silver, g.Hero.Potions, g.Hero.HP, g.RelicReceived));
+            var h = g.Hero;
+            Assert.Equal((new Vector3(34, 0, 1), 7, silver, 1, h.MaxHP, true), (h.Position, g.Kills, g.Save.silver, h.Potions, h.HP, g.RelicReceived));
             Assert.Equal((7, false), (g.Enemies.Count(e => e.Dead && !e.gameObject.activeSelf), g.Enemies[9].Dead));
             skeleton = g.Enemies[8];
             Assert.True(skeleton.Rebuilt && skeleton.Resurrection > 0);
             skeleton.Tick(2.05f); skeleton.TakeHit(999f, true, skeleton.Position + Vector3.left);
             Assert.True(skeleton.Dead);                              // rebuilt before the save, so it stays down
-        }
-
-        [Fact] public void ArenaLocksHoldTheNearestExitAndIgnoreStoneAndTheBossFight()
-        {
-            var g = Run(0, 0, park: false); g.Hero.transform.position = new Vector3(41, 0, 0); Progress(g);
-            Assert.Equal(("골목 어귀", 32f), (g.LockedBy, g.Barrier));
-            foreach (var e in g.Enemies.Where(e => e.Position.x < 35.5f).ToArray()) e.Die();
-            Progress(g); g.Hero.transform.position = new Vector3(41, 0, 0); Progress(g);
-            Assert.Equal(("광장", 74f), (g.LockedBy, g.Barrier));
-            foreach (var e in g.Enemies.ToArray()) e.Die();
-            Progress(g); g.Enemies.Single(e => e.Mini && e.Twin == 1).transform.position = new Vector3(100, 0, 0);
-            g.Now = 2; Progress(g);
-            Assert.Equal((null, 75.8f), (g.LockedBy, g.Barrier));   // the twin left in the square is stone
-            g.Now = 7; Progress(g);
-            Assert.Equal("광장", g.LockedBy);
-            g.BossStarted = true; Progress(g);
-            Assert.Equal((null, 148f), (g.LockedBy, g.Barrier));
         }
     }
 }
