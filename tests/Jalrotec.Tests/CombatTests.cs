@@ -203,6 +203,7 @@ namespace Jalrotec.Tests
             Assert.Equal((116f, 148f), (g.ClampPosition(new Vector3(100, 0, 0)).x, g.Barrier));
             g.Boss.Die();
             Assert.Equal((GameMode.Victory, true), (g.Mode, JsonUtility.FromJson<SaveData>(Harness.Saved()).cleared));
+            Assert.Empty(Harness.Errors);
         }
 
         [Fact] public void TNearThePriestOpensTheShopWhereArrowsAndEnterBuyAndEscLeaves()
@@ -220,6 +221,7 @@ namespace Jalrotec.Tests
             Assert.Contains("은화가 부족합니다.", Screen.Text);
             Harness.Press("escape");
             Assert.Equal(GameMode.Playing, g.Mode);
+            Assert.Empty(Harness.Errors);
         }
 
         [Fact] public void ShopSellsAtItsPricesAndRefusesWithANoticeSpendingNothing()
@@ -229,7 +231,7 @@ namespace Jalrotec.Tests
             g.OpenShop(); g.Save.silver = 2660; g.Hero.HP = 10; g.Hero.Qi = 0;
             Assert.True(g.Purchase(0) && g.Purchase(1) && g.Purchase(2));
             Assert.Equal((g.Hero.MaxHP, 2, 100f, 2400), (g.Hero.HP, g.Hero.Potions, g.Hero.Qi, g.Save.silver));
-            foreach (int price in new[] { 250, 450, 700, 1000 })
+            foreach (int price in new[] { 250, 450, 700, 1000 })    // the expected side is read before the purchase
                 Assert.Equal((true, g.Save.silver - price, g.Hero.Spec.Skills[g.Hero.SkillLevel] + " 해금"), (g.Purchase(3), g.Save.silver, g.Notification));
             g.Save.silver = 5000; g.Hero.Potions = 3;
             Assert.False(g.Purchase(-1) || g.Purchase(4) || g.Purchase(3));
@@ -280,6 +282,7 @@ namespace Jalrotec.Tests
             Assert.True(skeleton.Rebuilt && skeleton.Resurrection > 0);
             skeleton.Tick(2.05f); skeleton.TakeHit(999f, true, skeleton.Position + Vector3.left);
             Assert.True(skeleton.Dead);                              // rebuilt before the save, so it stays down
+            Assert.Empty(Harness.Errors);
         }
     }
 }
