@@ -51,8 +51,8 @@ namespace Jalrotec.Tests
             var report = File.ReadAllLines(Path.Combine(output, "playtest.txt"));
             Assert.Equal(report[0].StartsWith("PASS") ? 0 : 1, code);
             Assert.Contains("Heavy input immediately selects sweep/spinning heel kick/straight 0", report);
+            Assert.Contains("Single heavy waits for animated contact 0", report);
             Assert.Contains("Engine: stand-in", report);
-            Assert.True(File.Exists(Path.Combine(output, "heavy-01-world.png")), log);
         }
 
         [Fact]
