@@ -61,6 +61,7 @@ namespace Jalrotec.Tests
             var crossed = Dummy(g, 0, Vector3.right * 2f); var ahead = Dummy(g, 1, Vector3.right * 8f); var side = Dummy(g, 3, new Vector3(5, 0, 3));
             p.Tick(new InputFrame { Skill1 = true, Skill1Held = true }, 0.005f); Tick(p, 1.8f, new InputFrame { Skill1Held = true });
             Assert.True(p.IaiCharging && p.IaiChargeAmount == 1f && crossed.HP == 1000 && p.Position.x == 10);
+            Assert.True(p.Sword.PalmGap < 0.015f, "both hands stay on the hilt");
             Tick(p, 1f);
             Assert.Equal(p.Spec.Damage * 3.4f, 1000 - crossed.HP, 3);
             Assert.True(ahead.HP < 1000 && side.HP == 1000 && p.Position.x > 12);

@@ -82,8 +82,11 @@ namespace Jalrotec.Tests
             Harness.Press("escape"); Harness.Press("down"); Harness.Press("enter");
             Assert.Equal(GameMode.Playing, g.Mode);
             Assert.Equal(new Vector3(1f, 0f, 0f), g.Hero.Position);
+            var hero = g.Hero; var enemy = g.Enemies[0];
             Harness.Press("escape"); Harness.Press("up"); Harness.Press("enter");
             Assert.Equal(GameMode.Title, g.Mode);
+            Assert.True(hero == null && enemy == null, "the run's hero and enemies are destroyed");
+            Assert.Same(g.Hero, Object.FindAnyObjectByType<Player>());
         }
 
         [Fact]
