@@ -31,8 +31,6 @@ namespace UnityEngine
         public float time { get; set; }
         public int particleCount => 0;
         public bool isPlaying => playing && !paused;
-        public bool isPaused => paused;
-        public bool isStopped => !playing;
         public MainModule main => new MainModule(settings);
         public EmissionModule emission => new EmissionModule(settings);
         public ShapeModule shape => new ShapeModule(settings);
@@ -57,7 +55,6 @@ namespace UnityEngine
             }
         }
         public int GetParticles(Particle[] particles) => 0;
-        public void Emit(int count) { }
         internal override void CopyInto() { var s = settings; settings = new Settings(); foreach (var f in typeof(Settings).GetFields()) f.SetValue(settings, f.GetValue(s)); }
 
         public struct Particle
@@ -122,15 +119,11 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
         public ParticleSystemRenderSpace alignment { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
-        public float minParticleSize { get; set; }
     }
 
     public sealed class AnimationClip : Object
     {
         public float length { get; internal set; }
-        public float frameRate { get; internal set; } = 30f;
-        public bool legacy { get; set; }
-        public bool empty => true;
         /// <summary>The placeholders hold no curves, so sampling a clip poses nothing.</summary>
         public void SampleAnimation(GameObject go, float time) { }
     }
@@ -139,7 +132,6 @@ namespace UnityEngine
     {
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public float speed { get; set; } = 1f;
     }
 }
 
@@ -202,14 +194,12 @@ namespace UnityEngine.Animations
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) { var n = new Node { clip = clip }; graph.graph.nodes.Add(n); return new AnimationClipPlayable { node = n }; }
         public void SetSpeed(double value) => node.speed = value;
         public void SetTime(double value) => node.time = value;
-        public double GetTime() => node.time;
     }
     public struct AnimationMixerPlayable : IPlayable
     {
         Node node; Node IPlayable.Node => node;
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0) { var n = new Node { inputs = new Node[inputCount], weights = new float[inputCount] }; graph.graph.nodes.Add(n); return new AnimationMixerPlayable { node = n }; }
         public void SetInputWeight(int input, float weight) => node.weights[input] = weight;
-        public float GetInputWeight(int input) => node.weights[input];
     }
     public struct AnimationPlayableOutput
     {

@@ -31,7 +31,6 @@ namespace UnityEngine
             return true;
         }
         public bool LoadAudioData() { loadState = AudioDataLoadState.Loaded; return true; }
-        public bool UnloadAudioData() { loadState = AudioDataLoadState.Unloaded; return true; }
         internal float Sample(int frame, int channel) => data[frame * channels + Math.Min(channel, channels - 1)];
     }
 
@@ -48,8 +47,6 @@ namespace UnityEngine
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool ignoreListenerPause { get; set; }
-        public float spatialBlend { get; set; }
-        public int priority { get; set; } = 128;
         public bool isPlaying => main != null && !paused && !Held;
         public float time
         {

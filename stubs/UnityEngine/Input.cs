@@ -31,8 +31,6 @@ namespace UnityEngine
         }
         /// <summary>Queues a line of key names, held from the next frame until the next line; an empty line lets go.</summary>
         public static void Type(string line) => lines.Enqueue(line);
-        /// <summary>Lines queued and not yet taken by a frame.</summary>
-        public static int Pending => lines.Count;
 
         internal static void Tick()
         {
@@ -69,15 +67,11 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !last.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && last.Contains(key);
-        public static bool anyKey => held.Count > 0;
         public static bool anyKeyDown { get { foreach (var k in held) if (!last.Contains(k)) return true; return false; } }
         // There is no mouse: buttons stay up and the axes rest at zero.
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
         public static float GetAxisRaw(string axis) => 0f;
-        public static float GetAxis(string axis) => 0f;
-        public static Vector3 mousePosition => Vector3.zero;
     }
 
     public static class Screen

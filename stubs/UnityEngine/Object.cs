@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum FindObjectsSortMode { None, InstanceID }
 
     public class Object
     {
@@ -31,15 +30,11 @@ namespace UnityEngine
 
         /// <summary>Takes effect at the end of the frame.</summary>
         public static void Destroy(Object o) { if (Alive(o)) PlayerLoop.Defer(o); }
-        public static void Destroy(Object o, float delay) { if (delay <= 0) Destroy(o); else PlayerLoop.DeferAt(o, Time.realtimeSinceStartup + delay); }
         public static void DestroyImmediate(Object o) { if (Alive(o)) o.Dispose(); }
-        public static void DontDestroyOnLoad(Object o) { }
         internal virtual void Dispose() { destroyed = true; }
 
         public static T FindAnyObjectByType<T>() where T : Object => PlayerLoop.Find<T>();
-        public static T FindFirstObjectByType<T>() where T : Object => PlayerLoop.Find<T>();
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
@@ -82,7 +77,6 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
         internal ScriptableObject Copy() { var copy = (ScriptableObject)MemberwiseClone(); copy.name = name + "(Clone)"; return copy; }
     }
 
@@ -92,20 +86,18 @@ namespace UnityEngine
         bool active = true;
         internal bool awake;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name, params Type[] types)
+        public GameObject(string name)
         {
             this.name = name;
             components.Add(new Transform { gameObjectRef = this });
             PlayerLoop.Register(this);
             awake = true;
-            foreach (var type in types) AddComponent(type);
         }
         internal GameObject(string name, bool unborn) { this.name = name; components.Add(new Transform { gameObjectRef = this }); }
 
@@ -122,7 +114,6 @@ namespace UnityEngine
         }
         public Component GetComponent(Type type) => components.Find(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.FindAll(c => c is T && !c.destroyed).ConvertAll(c => (T)(object)c).ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) { var all = GetComponentsInChildren<T>(includeInactive); return all.Length > 0 ? all[0] : default; }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var list = new List<T>(); transform.Collect(list, includeInactive); return list.ToArray(); }
@@ -151,7 +142,7 @@ namespace UnityEngine
 
         internal GameObject CloneTree(Dictionary<Object, Object> map)
         {
-            var clone = new GameObject(name, true) { active = active, layer = layer, tag = tag, hideFlags = hideFlags };
+            var clone = new GameObject(name, true) { active = active, layer = layer, hideFlags = hideFlags };
             var t = transform; var ct = clone.transform;
             ct.localPosition = t.localPosition; ct.localRotation = t.localRotation; ct.localScale = t.localScale;
             map[this] = clone; map[t] = ct;
@@ -202,14 +193,11 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectRef;
         public override string name { get => gameObjectRef != null ? gameObjectRef.name : base.name; set { if (gameObjectRef != null) gameObjectRef.name = value; else base.name = value; } }
         public Transform transform => gameObjectRef.transform;
-        public string tag { get => gameObjectRef.tag; set => gameObjectRef.tag = value; }
         public T GetComponent<T>() => gameObjectRef.GetComponent<T>();
         public Component GetComponent(Type type) => gameObjectRef.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObjectRef.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObjectRef.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() { for (var t = transform; t != null; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; } return default; }
         internal virtual Component Clone() { var copy = (Component)MemberwiseClone(); copy.CopyInto(); return copy; }
         internal virtual void CopyInto() { }
         internal override void Dispose() { base.Dispose(); gameObjectRef.components.Remove(this); }
@@ -251,11 +239,6 @@ namespace UnityEngine
             coroutine.Step();
             return coroutine;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; }
-        public void Invoke(string method, float delay) => StartCoroutine(Later(method, delay));
-        IEnumerator Later(string method, float delay) { yield return new WaitForSeconds(delay); Send(method); }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class Transform : Component, IEnumerable
@@ -267,8 +250,6 @@ namespace UnityEngine
         Vector3 localScaleValue = Vector3.one;
 
         public Transform parent { get => parentRef; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.parentRef != null) t = t.parentRef; return t; } }
-        public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public Transform Find(string path)
@@ -277,8 +258,6 @@ namespace UnityEngine
             foreach (var part in path.Split('/')) { t = t.children.Find(c => c.name == part); if (t == null) return null; }
             return t;
         }
-        public int GetSiblingIndex() => parentRef == null ? 0 : parentRef.children.IndexOf(this);
-        public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t.parentRef) if (t == other) return true; return false; }
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -298,7 +277,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
         public Quaternion localRotation { get => localRotationValue; set => localRotationValue = value.normalized; }
         public Vector3 localScale { get => localScaleValue; set => localScaleValue = value; }
-        public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
         public Vector3 position
@@ -319,8 +297,6 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void Translate(Vector3 delta) => position += rotation * delta;
         public void Rotate(Vector3 euler) => localRotation = localRotationValue * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRotation = localRotationValue * Quaternion.AngleAxis(angle, axis);
@@ -329,10 +305,7 @@ namespace UnityEngine
         public void LookAt(Vector3 target, Vector3 worldUp) { var d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d, worldUp); }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         internal void Collect<T>(List<T> list, bool includeInactive)
         {
@@ -363,7 +336,7 @@ namespace UnityEngine
                 if (!more) { stack.Pop(); continue; }
                 var current = stack.Peek().Current;
                 if (current is IEnumerator nested) { stack.Push(nested); continue; }
-                waiting = current is WaitForSecondsRealtime w ? Time.realtimeSinceStartup + w.seconds : current is WaitForSeconds s ? (object)(Time.time + s.seconds) : current ?? (object)false;
+                waiting = current is WaitForSecondsRealtime w ? Time.realtimeSinceStartup + w.seconds : current ?? (object)false;
                 return;
             }
             done = true;
@@ -382,16 +355,12 @@ namespace UnityEngine
     }
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public sealed class WaitForSecondsRealtime : YieldInstruction { internal readonly float seconds; public WaitForSecondsRealtime(float time) { seconds = time; } }
-    public abstract class CustomYieldInstruction : IEnumerator { public abstract bool keepWaiting { get; } public object Current => null; public bool MoveNext() => keepWaiting; public void Reset() { } }
 
     public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
     [AttributeUsage(AttributeTargets.Method)] public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute { public RuntimeInitializeLoadType loadType; public RuntimeInitializeOnLoadMethodAttribute() { } public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order; public DefaultExecutionOrder(int order) { this.order = order; } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type type) { m_Type0 = type; } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } public string fileName { get; set; } public int order { get; set; } }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<Behaviour> behaviours = new List<Behaviour>();
         static readonly List<Object> doomed = new List<Object>();
-        static readonly List<(Object target, float at)> timed = new List<(Object, float)>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         static bool sorted;
         internal static bool quitting;
@@ -48,7 +47,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (var o in objects.ToArray()) if (o && o.transform.parent == null) o.Dispose();
-            objects.Clear(); behaviours.Clear(); doomed.Clear(); timed.Clear();
+            objects.Clear(); behaviours.Clear(); doomed.Clear();
             ExitCode = null; quitting = false; Frames = 0;
             Application.Reset(); Input.Release(); Screen.Reset(); AudioSettings.Reset(); Resources.Reset();
         }
@@ -95,13 +94,11 @@ namespace UnityEngine
         }
         static void DestroyDeferred()
         {
-            for (int i = timed.Count - 1; i >= 0; i--) if (Time.realtimeSinceStartup >= timed[i].at) { doomed.Add(timed[i].target); timed.RemoveAt(i); }
             var now = doomed.ToArray(); doomed.Clear();
             foreach (var o in now) if (o) o.Dispose();
         }
 
         internal static void Defer(Object o) { if (!doomed.Contains(o)) doomed.Add(o); }
-        internal static void DeferAt(Object o, float at) => timed.Add((o, at));
         internal static void Register(GameObject o) => objects.Add(o);
         internal static void Unregister(GameObject o) => objects.Remove(o);
         internal static void Add(Behaviour b) { behaviours.Add(b); sorted = false; }
@@ -150,15 +147,12 @@ namespace UnityEngine
             float now = Clock;
             unscaledDeltaTime = frameCount == 0 ? 0.02f : Mathf.Max(0f, now - frameStart);
             frameStart = now; unscaledTime = now;
-            deltaTime = unscaledDeltaTime * timeScale; time += deltaTime; frameCount++;
+            frameCount++;
         }
         public static float realtimeSinceStartup => Clock;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; private set; }
+        internal static int frameCount { get; private set; }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -172,10 +166,6 @@ namespace UnityEngine
         public static string unityVersion => "stand-in";
         /// <summary>The Assets folder of the project that holds this run's placeholders.</summary>
         public static string dataPath => Resources.Root;
-        public static string persistentDataPath => System.IO.Path.GetDirectoryName(PlayerPrefs.File);
-        public static bool isPlaying => true;
-        public static bool isBatchMode => true;
-        public static bool runInBackground { get; set; }
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode) { if (PlayerLoop.ExitCode == null) PlayerLoop.ExitCode = exitCode; }
         internal static void Log(string message, string stack, LogType type) => logMessageReceived?.Invoke(message, stack, type);
@@ -192,10 +182,8 @@ namespace UnityEngine
             Application.Log(text, stack, type);
         }
         public static void Log(object message) => Write(message?.ToString() ?? "Null", LogType.Log);
-        public static void LogWarning(object message) => Write(message?.ToString() ?? "Null", LogType.Warning);
         public static void LogError(object message) => Write(message?.ToString() ?? "Null", LogType.Error);
         public static void LogException(Exception e) => Write(e.GetType().Name + ": " + e.Message, LogType.Exception, e.StackTrace ?? "");
         public static void Assert(bool condition, string message = "Assertion failed") { if (!condition) Write(message, LogType.Assert); }
-        public static void DrawLine(Vector3 a, Vector3 b, Color color, float duration = 0) { }
     }
 }

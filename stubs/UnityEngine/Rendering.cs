@@ -39,9 +39,7 @@ namespace UnityEngine
     public enum CameraClearFlags { Skybox = 1, SolidColor, Depth, Nothing }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20, RGB = 3 }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default = 7, DefaultHDR = 9 }
-    public enum TextAlignment { Left, Center, Right }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
     public static class RenderSettings
@@ -50,13 +48,11 @@ namespace UnityEngine
         public static Color ambientSkyColor { get; set; }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
-        public static Color ambientLight { get; set; }
         public static bool fog { get; set; }
         public static FogMode fogMode { get; set; }
         public static Color fogColor { get; set; }
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; }
-        public static float fogDensity { get; set; }
         public static Material skybox { get; set; }
     }
     public static class QualitySettings
@@ -64,7 +60,6 @@ namespace UnityEngine
         public static int vSyncCount { get; set; }
         public static ShadowQuality shadows { get; set; }
         public static float shadowDistance { get; set; }
-        public static int antiAliasing { get; set; }
     }
 
     public sealed class Shader : Object
@@ -94,8 +89,7 @@ namespace UnityEngine
         internal static Material Default => defaultMaterial ?? (defaultMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" });
         static Material defaultMaterial;
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
-        public Material(Material source) { shader = source.shader; name = source.name; foreach (var p in source.values) values[p.Key] = p.Value; foreach (var k in source.keywords) keywords.Add(k); renderQueue = source.renderQueue; }
-        public int renderQueue { get; set; } = -1;
+        public Material(Material source) { shader = source.shader; name = source.name; foreach (var p in source.values) values[p.Key] = p.Value; foreach (var k in source.keywords) keywords.Add(k); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string property) => values.ContainsKey(property) || (shader && shader.properties.Contains(property));
@@ -109,8 +103,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => values[property] = value;
         public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -122,7 +114,6 @@ namespace UnityEngine
         public float GetFloat(string property) => values.TryGetValue(property, out var v) && v is float f ? f : 0f;
         public void SetVector(string property, Vector4 value) => values[property] = value;
         public Vector4 GetVector(string property) => values.TryGetValue(property, out var v) && v is Vector4 w ? w : Vector4.zero;
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         internal MaterialPropertyBlock Copy() { var copy = new MaterialPropertyBlock(); foreach (var p in values) copy.values[p.Key] = p.Value; return copy; }
         internal void CopyTo(MaterialPropertyBlock target) { target.values.Clear(); foreach (var p in values) target.values[p.Key] = p.Value; }
@@ -133,7 +124,6 @@ namespace UnityEngine
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
         // Pixels are kept as one colour until something writes them one by one.
         internal Color fill = Color.clear;
         internal Color[] pixels;
@@ -153,9 +143,6 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; this.format = format; fill = new Color(0.804f, 0.804f, 0.804f, 1f); }
         public static Texture2D whiteTexture => white ?? (white = new Texture2D(4, 4) { name = "UnityWhite", fill = Color.white });
-        public void SetPixel(int x, int y, Color color) { Expand(); pixels[y * width + x] = color; }
-        public void SetPixels(Color[] colors) { Expand(); Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
-        public Color GetPixel(int x, int y) => Pixel(x, y);
         public Color[] GetPixels() { var all = new Color[width * height]; for (int i = 0; i < all.Length; i++) all[i] = pixels == null ? fill : pixels[i]; return all; }
         public Color32[] GetPixels32() => Array.ConvertAll(GetPixels(), c => (Color32)c);
         public void Apply() { }
@@ -262,7 +249,6 @@ namespace UnityEngine
     {
         public Material material { get; set; }
         public bool dynamic { get; set; }
-        public string[] fontNames { get; set; } = new string[0];
         internal readonly HashSet<char> characters = new HashSet<char>();
         public bool HasCharacter(char c) => characters.Contains(c);
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname, dynamic = true, material = new Material(Shader.Find("Sprites/Default")) { name = "Font Material" } };
@@ -290,7 +276,6 @@ namespace UnityEngine
         public int subMeshCount { get => submeshes.Count; set { while (submeshes.Count < value) submeshes.Add(new int[0]); if (submeshes.Count > value) submeshes.RemoveRange(value, submeshes.Count - value); } }
         public Bounds bounds { get; set; }
         public void SetTriangles(int[] indices, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); submeshes[submesh] = (int[])indices.Clone(); }
-        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
         public void RecalculateBounds()
         {
             if (vertexArray.Length == 0) { bounds = new Bounds(); return; }
@@ -368,7 +353,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material sharedMaterial { get => materialArray.Length > 0 ? materialArray[0] : null; set { if (materialArray.Length == 0) materialArray = new Material[1]; else materialArray = (Material[])materialArray.Clone(); materialArray[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])materialArray.Clone(); set => materialArray = (Material[])value.Clone(); }
@@ -379,7 +363,6 @@ namespace UnityEngine
         void Instance() { if (instanced) return; instanced = true; materialArray = Array.ConvertAll(materialArray, m => m ? new Material(m) { name = m.name + " (Instance)" } : m); }
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties?.Copy();
         public void GetPropertyBlock(MaterialPropertyBlock properties) { if (block != null) block.CopyTo(properties); else properties.Clear(); }
-        public bool HasPropertyBlock() => block != null;
         internal virtual Bounds LocalBounds() { var f = GetComponent<MeshFilter>(); return f && f.sharedMesh ? f.sharedMesh.bounds : new Bounds(); }
         /// <summary>The world box around the mesh's local bounds moved by the transform.</summary>
         public Bounds bounds
@@ -401,7 +384,6 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
         internal override Bounds LocalBounds() => sharedMesh ? sharedMesh.bounds : new Bounds();
         /// <summary>Skins each vertex by its bone: the bone's current matrix times its bind pose, into this renderer's space.</summary>
         public void BakeMesh(Mesh mesh)
@@ -426,16 +408,11 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPositions(Vector3[] positions) { for (int i = 0; i < points.Length && i < positions.Length; i++) points[i] = positions[i]; }
-        public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(points.Length, positions.Length); Array.Copy(points, positions, n); return n; }
         internal override Bounds LocalBounds() { if (points.Length == 0) return new Bounds(); var b = new Bounds(points[0], Vector3.zero); foreach (var p in points) b.Encapsulate(p); return b; }
         internal override void CopyInto() { base.CopyInto(); points = (Vector3[])points.Clone(); }
     }
@@ -449,10 +426,9 @@ namespace UnityEngine
         public float characterSize { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
         public TextAnchor anchor { get; set; }
-        public TextAlignment alignment { get; set; }
     }
 
-    public class Collider : Component { public bool enabled { get; set; } = true; public bool isTrigger { get; set; } }
+    public class Collider : Component { }
     public sealed class BoxCollider : Collider { }
     public sealed class SphereCollider : Collider { }
     public sealed class MeshCollider : Collider { }
@@ -463,9 +439,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
         public float shadowBias { get; set; }
         public float shadowNormalBias { get; set; }
         public LightShadowResolution shadowResolution { get; set; }
@@ -474,9 +448,7 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public static Camera main { get { foreach (var c in allCameras) if (c.CompareTag("MainCamera")) return c; return null; } }
-        public static Camera[] allCameras { get { var list = new List<Camera>(PlayerLoop.All<Camera>()); list.RemoveAll(c => !c.enabled); return list.ToArray(); } }
-        bool CompareTag(string t) => tag == t;
+        internal static Camera[] allCameras { get { var list = new List<Camera>(PlayerLoop.All<Camera>()); list.RemoveAll(c => !c.enabled); return list.ToArray(); } }
         Matrix4x4? projection;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -488,7 +460,6 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
@@ -498,7 +469,6 @@ namespace UnityEngine
             set => projection = value;
         }
         public void ResetProjectionMatrix() => projection = null;
-        public void ResetAspect() => aspectValue = null;
         /// <summary>View space looks down -z, as in OpenGL: the camera's transform with z flipped.</summary>
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -508,7 +478,6 @@ namespace UnityEngine
             float w = clip.w == 0 ? 1e-5f : clip.w;
             return new Vector3((clip.x / w + 1f) * 0.5f, (clip.y / w + 1f) * 0.5f, -view.z);
         }
-        public Vector3 WorldToScreenPoint(Vector3 position) { var v = WorldToViewportPoint(position); return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z); }
         /// <summary>Renders nothing but the background: the frame is cleared to its colour and handed through OnRenderImage.</summary>
         public void Render()
         {

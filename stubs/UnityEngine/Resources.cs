@@ -56,7 +56,6 @@ namespace UnityEngine
             foreach (var file in files) if (Asset(file) is T asset) found.Add(asset);
             return found.ToArray();
         }
-        public static void UnloadUnusedAssets() { }
 
         static Object Asset(string file)
         {
