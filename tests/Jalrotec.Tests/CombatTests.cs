@@ -44,6 +44,7 @@ namespace Jalrotec.Tests
             var g = Run(fighter); var p = g.Hero; var foe = Dummy(g, 0, Vector3.right * 1.6f);
             Press(p, new InputFrame { Light = true }, 1f);
             Assert.Equal(p.Spec.Damage, 1000 - foe.HP, 3);
+            Assert.Equal(1, g.Effects.Imported.Hits);
             float hp = foe.HP; Press(p, new InputFrame { Dash = true, Move = Vector3.right });
             Press(p, new InputFrame { Light = true }, 1f, foe);
             Assert.Equal(p.Spec.Damage * dashBonus, hp - foe.HP, 3);

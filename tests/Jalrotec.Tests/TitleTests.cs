@@ -15,9 +15,9 @@ namespace Jalrotec.Tests
             Harness.Frames(3);
             Assert.Empty(Harness.Errors);
             Assert.Equal(GameMode.Title, g.Mode);
-            Assert.True(g.World.Gate && g.World.Priest && g.World.Chest && g.World.ArrivalBus && g.World.HasVillage);
+            Assert.True(g.World.Gate && g.World.Priest && g.World.Chest && g.World.UsingImportedBus && g.World.VillageBuildings > 0);
+            Assert.True(g.Effects.Imported.Ready && g.Effects.Status.Ready && g.GetComponent<GameHUD>().FontIsBundled);
             Assert.NotNull(g.World.Camera.GetComponent<ScreenGrade>());
-            Assert.NotNull(g.GetComponent<GameHUD>());
             Assert.True(g.Obstacles.Count >= 8);
             Assert.Equal(new Vector3(11f, 0f, 1.5f), g.Hero.Position);
             Assert.Equal(Difficulty.Hell, g.Save.difficulty);
