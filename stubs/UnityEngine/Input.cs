@@ -132,12 +132,10 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; } = new GUISkin();
-        /// <summary>What each frame drew, for a reader of the stand-in screen: labels, button captions, textures.</summary>
-        public static readonly List<string> Drawn = new List<string>();
-        internal static void BeginFrame() { text.Clear(); Drawn.Clear(); }
+        internal static void BeginFrame() => text.Clear();
         internal static void Reset() { color = Color.white; matrix = Matrix4x4.identity; groups.Clear(); }
         internal static string EndFrame() => text.ToString().TrimEnd();
-        static void Write(string value) { if (!string.IsNullOrEmpty(value)) { text.AppendLine(value); Drawn.Add(value); } }
+        static void Write(string value) { if (!string.IsNullOrEmpty(value)) text.AppendLine(value); }
         public static void Label(Rect position, string value) => Write(value);
         public static void Label(Rect position, string value, GUIStyle style) => Write(value);
         public static bool Button(Rect position, string value) { Write(value == "" ? null : "[" + value + "]"); return false; }

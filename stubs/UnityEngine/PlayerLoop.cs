@@ -21,10 +21,6 @@ namespace UnityEngine
         internal static bool quitting;
         /// <summary>The exit code of Application.Quit once it was called, else null.</summary>
         public static int? ExitCode { get; internal set; }
-        /// <summary>Frames run since Start.</summary>
-        public static int Frames { get; private set; }
-        /// <summary>When false, frames run back to back instead of at Application.targetFrameRate.</summary>
-        public static bool Paced = true;
 
         /// <summary>Calls every [RuntimeInitializeOnLoadMethod] of the given assemblies, as the engine does at scene load.</summary>
         public static void Start(params Assembly[] assemblies)
@@ -37,9 +33,9 @@ namespace UnityEngine
         }
 
         /// <summary>Runs frames until Application.Quit and returns its exit code.</summary>
-        public static int Run(Func<bool> stop = null)
+        public static int Run()
         {
-            while (ExitCode == null && (stop == null || !stop())) Frame();
+            while (ExitCode == null) Frame();
             return ExitCode ?? 0;
         }
 
@@ -48,13 +44,13 @@ namespace UnityEngine
         {
             foreach (var o in objects.ToArray()) if (o && o.transform.parent == null) o.Dispose();
             objects.Clear(); behaviours.Clear(); doomed.Clear();
-            ExitCode = null; quitting = false; Frames = 0;
+            ExitCode = null; quitting = false;
             Application.Reset(); Input.Release(); Screen.Reset(); AudioSettings.Reset(); Resources.Reset();
         }
 
         public static void Frame()
         {
-            if (Paced && Application.targetFrameRate > 0)
+            if (Application.targetFrameRate > 0)
             {
                 float wait = Time.frameStart + 1f / Application.targetFrameRate - Time.Clock;
                 if (wait > 0) Thread.Sleep((int)(wait * 1000));
@@ -73,7 +69,6 @@ namespace UnityEngine
             DestroyDeferred();
             AudioSettings.Mix(Time.unscaledDeltaTime);
             Screen.Show(GUI.EndFrame());
-            Frames++;
             if (ExitCode != null && !quitting)
             {
                 quitting = true;

@@ -20,14 +20,12 @@ namespace UnityEngine
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
         static readonly string[] endings = { ".prefab", ".anim", ".audio", ".texture", ".font", ".mat", ".asset" };
 
-        /// <summary>The Assets folder: UNITY_ASSETS, else the nearest Assets folder above the working directory or the program.</summary>
+        /// <summary>The Assets folder: the nearest one above the working directory or the program.</summary>
         public static string Root
         {
             get
             {
                 if (root != null) return root;
-                var set = Environment.GetEnvironmentVariable("UNITY_ASSETS");
-                if (!string.IsNullOrEmpty(set)) return root = Path.GetFullPath(set);
                 foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
                     for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
                         if (Directory.Exists(Path.Combine(d.FullName, "Assets", "Resources"))) return root = Path.Combine(d.FullName, "Assets");
