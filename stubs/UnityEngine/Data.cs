@@ -26,7 +26,7 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(json)) return null;
             using var doc = JsonDocument.Parse(json);
             if (doc.RootElement.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
-            return Read(doc.RootElement, type, null);
+            return Read(doc.RootElement, type);
         }
 
         static IEnumerable<FieldInfo> Fields(Type type)
@@ -77,7 +77,7 @@ namespace UnityEngine
         }
         static void Line(StringBuilder s, bool pretty, int depth) { if (pretty) s.Append('\n').Append(' ', depth * 4); }
 
-        static object Read(JsonElement e, Type type, object into)
+        static object Read(JsonElement e, Type type)
         {
             if (type == typeof(string)) return e.ValueKind == JsonValueKind.String ? e.GetString() : null;
             if (type == typeof(bool)) return e.ValueKind == JsonValueKind.True || (e.ValueKind == JsonValueKind.Number && e.GetDouble() != 0);
@@ -87,14 +87,14 @@ namespace UnityEngine
             {
                 var element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
                 var items = new List<object>();
-                if (e.ValueKind == JsonValueKind.Array) foreach (var item in e.EnumerateArray()) items.Add(Read(item, element, null));
+                if (e.ValueKind == JsonValueKind.Array) foreach (var item in e.EnumerateArray()) items.Add(Read(item, element));
                 if (type.IsArray) { var a = Array.CreateInstance(element, items.Count); for (int i = 0; i < items.Count; i++) a.SetValue(items[i], i); return a; }
                 var l = (IList)Activator.CreateInstance(type); foreach (var item in items) l.Add(item); return l;
             }
-            var target = into ?? Activator.CreateInstance(type, true);
+            var target = Activator.CreateInstance(type, true);
             if (e.ValueKind != JsonValueKind.Object) return target;
             foreach (var f in Fields(type))
-                if (e.TryGetProperty(f.Name, out var v)) f.SetValue(target, Read(v, f.FieldType, f.FieldType.IsValueType ? null : null));
+                if (e.TryGetProperty(f.Name, out var v)) f.SetValue(target, Read(v, f.FieldType));
             return target;
         }
     }

@@ -261,7 +261,6 @@ namespace UnityEngine
     {
         Vector3[] vertexArray = new Vector3[0];
         Vector3[] normalArray = new Vector3[0];
-        Vector2[] uvArray = new Vector2[0];
         readonly List<int[]> submeshes = new List<int[]> { new int[0] };
         public IndexFormat indexFormat { get; set; }
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
@@ -269,8 +268,6 @@ namespace UnityEngine
         internal int[] boneIndices;
         public bool isReadable { get; private set; } = true;
         public Vector3[] vertices { get => (Vector3[])vertexArray.Clone(); set { vertexArray = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public Vector3[] normals { get => (Vector3[])normalArray.Clone(); set => normalArray = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => (Vector2[])uvArray.Clone(); set => uvArray = (Vector2[])value.Clone(); }
         public int vertexCount => vertexArray.Length;
         public int[] triangles { get { var all = new List<int>(); foreach (var s in submeshes) all.AddRange(s); return all.ToArray(); } set { submeshes.Clear(); submeshes.Add((int[])value.Clone()); } }
         public int subMeshCount { get => submeshes.Count; set { while (submeshes.Count < value) submeshes.Add(new int[0]); if (submeshes.Count > value) submeshes.RemoveRange(value, submeshes.Count - value); } }
@@ -300,24 +297,22 @@ namespace UnityEngine
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes)
         {
-            var v = new List<Vector3>(); var n = new List<Vector3>(); var uvs = new List<Vector2>(); var parts = new List<int[]>(); var merged = new List<int>();
+            var v = new List<Vector3>(); var n = new List<Vector3>(); var parts = new List<int[]>(); var merged = new List<int>();
             foreach (var c in combine)
             {
                 if (c.mesh == null) continue;
                 int offset = v.Count;
                 foreach (var p in c.mesh.vertexArray) v.Add(c.transform.MultiplyPoint3x4(p));
                 foreach (var d in c.mesh.normalArray) n.Add(c.transform.MultiplyVector(d).normalized);
-                uvs.AddRange(c.mesh.uvArray);
                 var indices = Array.ConvertAll(c.mesh.submeshes[Mathf.Clamp(c.subMeshIndex, 0, c.mesh.submeshes.Count - 1)], i => i + offset);
                 if (mergeSubMeshes) merged.AddRange(indices); else parts.Add(indices);
             }
-            vertexArray = v.ToArray(); normalArray = n.Count == v.Count ? n.ToArray() : new Vector3[0]; uvArray = uvs.Count == v.Count ? uvs.ToArray() : new Vector2[0];
+            vertexArray = v.ToArray(); normalArray = n.Count == v.Count ? n.ToArray() : new Vector3[0];
             submeshes.Clear();
             if (mergeSubMeshes) submeshes.Add(merged.ToArray()); else submeshes.AddRange(parts);
             if (submeshes.Count == 0) submeshes.Add(new int[0]);
             RecalculateBounds();
         }
-        internal Mesh Copy() { var m = new Mesh { name = name, vertexArray = vertexArray, normalArray = normalArray, uvArray = uvArray, bindposes = bindposes, bounds = bounds }; m.submeshes.Clear(); m.submeshes.AddRange(submeshes); return m; }
 
         static readonly Dictionary<PrimitiveType, Mesh> primitives = new Dictionary<PrimitiveType, Mesh>();
         /// <summary>A unit cube's eight corners stand for every primitive: enough for bounds and combining.</summary>
@@ -342,8 +337,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { if (sharedMesh != null && !own) { sharedMesh = sharedMesh.Copy(); own = true; } return sharedMesh; } set { sharedMesh = value; own = true; } }
-        bool own;
     }
 
     public class Renderer : Component
