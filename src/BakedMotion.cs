@@ -384,10 +384,11 @@ namespace Jalrotec
             // then is the goal computed from that rotated hand, so the two palms share one
             // straight handle.
             lower.rotation = Quaternion.FromToRotation(lower.TransformVector(leftAxis), axis) * lower.rotation;
+            var hold = lower.rotation;
             // The left palm sits gripSpacing further down the handle axis from the right palm;
             // subtracting the palm offset turns the palm target into the hand bone's position.
-            var goal = bones[6].TransformPoint(rightPalm) - axis * gripSpacing
-                - lower.TransformVector(leftPalm);
+            var palm = bones[6].TransformPoint(rightPalm) - axis * gripSpacing;
+            var goal = palm - lower.TransformVector(leftPalm);
             var start = right.position; var reach = goal - start;
             float distance = reach.magnitude;
             if (distance < 0.00001f) return;
@@ -421,7 +422,13 @@ namespace Jalrotec
             // never accumulates across frames.
             scaleUpper.y *= scale; right.localScale = scaleUpper;
             scaleLower.y *= scale; upper.localScale = scaleLower;
-            upper.position = elbow; lower.position = goal;
+            upper.position = elbow; lower.rotation = hold;
+            // The hand is a child of both arm bones, so their turn and stretch above also turn and
+            // skew it: its grip axis is aligned again in the forearm's space, where the stretch is
+            // undone, and then its palm is put back on the grip.
+            lower.localRotation = Quaternion.FromToRotation(lower.localRotation * Vector3.Scale(lower.localScale, leftAxis),
+                lower.parent.worldToLocalMatrix.MultiplyVector(axis)) * lower.localRotation;
+            lower.position = palm - lower.TransformVector(leftPalm);
         }
 
         public void Apply(float dt, float walk, bool blocking, float clock)

@@ -378,7 +378,7 @@ namespace Jalrotec
                 character = g.Hero.Spec.Name,
                 characterIndex = character,
                 difficulty = "Begin",
-                allSkillsUnlocked = true,
+                allSkillsUnlocked = g.Save.skillLevels[character] == 4,
                 fromTitle = sawTitle,
                 prologuePages = prologuePages,
                 openingPlayed = sawOpening,

@@ -39,7 +39,7 @@ namespace Jalrotec
         {
             public GameObject obj;
             public Vector3 velocity;
-            public float age, life;
+            public float age, life, alpha = -1f;
         }
 
         class Danger
@@ -310,10 +310,11 @@ namespace Jalrotec
                 if (line)
                 {
                     var color = line.startColor;
-                    // Alpha fades linearly to zero over the effect's life. For example, age 0.1 of
-                    // 0.2 gives 0.5. Both ends take the start color, so any separate end color is
-                    // lost after the first frame.
-                    color.a = 1f - item.age / item.life;
+                    // Alpha fades linearly from the line's own first alpha to zero over the
+                    // effect's life. For example, age 0.1 of 0.2 gives half of it. Both ends take
+                    // the start color, so any separate end color is lost after the first frame.
+                    if (item.alpha < 0f) item.alpha = color.a;
+                    color.a = item.alpha * (1f - item.age / item.life);
                     line.startColor = line.endColor = color;
                 }
             }

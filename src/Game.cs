@@ -862,9 +862,10 @@ namespace Jalrotec
                 enemy.Dead = snapshot.dead;
                 if (enemy.Dead) enemy.gameObject.SetActive(false);
             }
-            // Ids restart at 100 after a restore so later spawns don't collide with the snapshot
-            // ids copied back into restored enemies, which stay below 100 for a normal stage.
+            // Ids restart at 100 after a restore, or past the highest snapshot id copied back into
+            // restored enemies, so later spawns don't collide with them.
             nextId = 100;
+            foreach (var snapshot in checkpoint.enemies) nextId = Mathf.Max(nextId, snapshot.id + 1);
             World.Chest.gameObject.SetActive(!ChestOpened);
             Mode = GameMode.Playing;
             UpdateBarrier();

@@ -240,10 +240,10 @@ namespace Jalrotec {
    GUI.BeginGroup(new Rect(x, 0, w, 900));
    float t = Time.unscaledTime;
    if (moon) { Disc(mx, my, r * 2.5f, new Color(.44f, .06f, .05f, .055f)); Disc(mx, my, r * 1.7f, new Color(.52f, .08f, .06f, .075f)); Disc(mx, my, r * 1.2f, new Color(.58f, .1f, .07f, .1f)); Disc(mx, my, r, new Color(.4f, .075f, .065f, .8f)); Disc(mx - r * .3f, my - r * .24f, r * .86f, new Color(.13f, .035f, .045f, .55f)); }
-   // Band's first argument is horizontal. Each of the seven bands sweeps from -430 to w + 430, so
-   // it enters and leaves fully outside the group. Speed and phase differ per index so they never
-   // move in step.
-   for (int i = 0; i < 7; i++) { float y = Mathf.Repeat(t * (.021f + i * .0075f) + i * .37f, 1) * (w + 860) - 430; float a = .024f + .015f * Mathf.Sin(t * .35f + i * 1.9f); Band(y, 142 + i * 72, 520, 34 + i * 12, new Color(.62f, .27f, .25f, Mathf.Max(0, a))); }
+   // Band's first argument is horizontal. Each of the seven 520-wide bands sweeps from -520 to
+   // w + 340, so it enters and leaves fully outside the group. Speed and phase differ per index
+   // so they never move in step.
+   for (int i = 0; i < 7; i++) { float y = Mathf.Repeat(t * (.021f + i * .0075f) + i * .37f, 1) * (w + 860) - 520; float a = .024f + .015f * Mathf.Sin(t * .35f + i * 1.9f); Band(y, 142 + i * 72, 520, 34 + i * 12, new Color(.62f, .27f, .25f, Mathf.Max(0, a))); }
    GUI.EndGroup(); Vignette(x, w, new Color(.048f, .011f, .017f, .9f)); }
   void Vignette(float x, float w, Color murk) {
    GUI.BeginGroup(new Rect(x, 0, w, 900));

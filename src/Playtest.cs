@@ -27,8 +27,8 @@ public class Playtest : MonoBehaviour
         // CreateDirectory does nothing if the folder exists, so reruns write into the same folder
         // and overwrite earlier files.
         Directory.CreateDirectory(directory);
-        // Wall-clock budget of 280 seconds from Awake. Realtime is used so that paused or manually
-        // ticked game time cannot stall the watchdog.
+        // Wall-clock budget of 280 seconds from Awake, moved when the traversal starts. Realtime is
+        // used so that paused or manually ticked game time cannot stall the watchdog.
         timeout=Time.realtimeSinceStartup+280;
         // Audio is silenced and paused so that narration and impact checks that read clip state
         // still run without producing sound.
@@ -316,8 +316,9 @@ public class Playtest : MonoBehaviour
         g.Mode=GameMode.Title;
         g.StartRun(); g.FinishIntro(); g.CompleteOpening();
         // Separate 280-second traversal budget. When it runs out, the loop exits without Victory
-        // and the Victory check fails.
+        // and the Victory check fails. The watchdog is moved past it so the traversal can use it.
         float deadline=Time.realtimeSinceStartup+280f;
+        timeout=deadline+30f;
         float nextLog=Time.realtimeSinceStartup;
         bool street=false,gargoyles=false,boss=false,blocked=false,ambushed=false;
         int deaths=0;

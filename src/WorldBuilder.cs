@@ -134,7 +134,7 @@ public class WorldBuilder : MonoBehaviour {
   #region Street
   Block("Street foundation",new Vector3(70,-.42f,0),new Vector3(162,.8f,15.6f),dark);
   // A raked paving course and moss joints keep the existing long bazaar but make the eye land somewhere worn instead of on a flat asphalt strip.
-  for(float px=-8;px<151;px+=2)for(int pz=-6;pz<=6;pz+=2){var stoneTone=(px+pz)%6==0?stone:paving;Block("Hand laid paving",new Vector3(px+((pz%4==1)?.35f:0),-.04f,pz),new Vector3(1.94f,.12f,1.93f),stoneTone);if(Random.value<.04f)Block("Moss seam",new Vector3(px,.024f,pz),new Vector3(.8f,.012f,.04f),moss);}
+  for(float px=-8;px<151;px+=2)for(int pz=-6;pz<=6;pz+=2){var stoneTone=(px+pz)%6==0?stone:paving;Block("Hand laid paving",new Vector3(px+((pz%4!=0)?.35f:0),-.04f,pz),new Vector3(1.94f,.12f,1.93f),stoneTone);if(Random.value<.04f)Block("Moss seam",new Vector3(px,.024f,pz),new Vector3(.8f,.012f,.04f),moss);}
   for(int x=-8;x<150;x+=4){Block("Curb",new Vector3(x,0,7.5f),new Vector3(3.92f,.35f,.45f),trim);Block("Curb",new Vector3(x,0,-7.5f),new Vector3(3.92f,.35f,.45f),trim);}
   // The int overload of Random.Range gives whole heights from 9 to 17. Amber panes are spaced 3
   // apart, up to one below the top.

@@ -56,6 +56,10 @@ namespace Jalrotec.Tests
             Assert.Equal(fighter == 1, aside.HP < 1000);             // only Sea's spin sweeps around her
         }
 
+        /// <summary>A hand's grip axis in the world, read from the sword's private socket.</summary>
+        static Vector3 GripAxis(Player p, string hand, string field) => p.GetComponentsInChildren<Transform>().First(t => t.name == hand)
+            .TransformVector((Vector3)typeof(BakedMotion).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(p.Sword));
+
         [Fact] public void DohunDrawsIaiParriesAndBuffsTheBlade()
         {
             var g = Run(0); var p = g.Hero;
@@ -63,6 +67,7 @@ namespace Jalrotec.Tests
             p.Tick(new InputFrame { Skill1 = true, Skill1Held = true }, 0.005f); Tick(p, 1.8f, new InputFrame { Skill1Held = true });
             Assert.True(p.IaiCharging && p.IaiChargeAmount == 1f && crossed.HP == 1000 && p.Position.x == 10);
             Assert.True(p.Sword.PalmGap < 0.015f, "both hands stay on the hilt");
+            Assert.True(Vector3.Angle(GripAxis(p, "HandL", "leftAxis"), GripAxis(p, "HandR", "rightAxis")) < 0.5f, "the left hand's grip axis follows the handle");
             Tick(p, 1f);
             Assert.Equal(p.Spec.Damage * 3.4f, 1000 - crossed.HP, 3);
             Assert.True(ahead.HP < 1000 && side.HP == 1000 && p.Position.x > 12);
