@@ -191,8 +191,8 @@ namespace Jalrotec
             // A step at or past Strikes is the finisher and step Strikes-1 gets a slightly longer
             // windup; e.g. with 3 strikes step 3 uses a 0.38 second windup and step 2 uses 0.14.
             bool finisher = step >= Strikes;
-            bool heavyFinisher = step == Strikes - 1;
-            Windup = finisher ? 0.38f : heavyFinisher ? 0.14f : 0.12f;
+            bool preFinisher = step == Strikes - 1;
+            Windup = finisher ? 0.38f : preFinisher ? 0.14f : 0.12f;
             Swing = finisher ? 0.18f : 0.14f;
             Follow = finisher ? 0.15f : 0.09f;
             Recovery = finisher ? 0.26f : 0.19f;
@@ -378,57 +378,57 @@ namespace Jalrotec
         void EnforceGrip()
         {
             if (!trail) return;
-            var right = bones[3]; var upper = bones[5]; var lower = bones[7];
+            var arm = bones[3]; var forearm = bones[5]; var hand = bones[7];
             var axis = bones[6].TransformVector(rightAxis);
             // The left hand is first turned so its grip axis matches the right hand's, and only
             // then is the goal computed from that rotated hand, so the two palms share one
             // straight handle.
-            lower.rotation = Quaternion.FromToRotation(lower.TransformVector(leftAxis), axis) * lower.rotation;
-            var hold = lower.rotation;
+            hand.rotation = Quaternion.FromToRotation(hand.TransformVector(leftAxis), axis) * hand.rotation;
+            var hold = hand.rotation;
             // The left palm sits gripSpacing further down the handle axis from the right palm;
             // subtracting the palm offset turns the palm target into the hand bone's position.
             var palm = bones[6].TransformPoint(rightPalm) - axis * gripSpacing;
-            var goal = palm - lower.TransformVector(leftPalm);
-            var start = right.position; var reach = goal - start;
+            var goal = palm - hand.TransformVector(leftPalm);
+            var shoulder = arm.position; var reach = goal - shoulder;
             float distance = reach.magnitude;
             if (distance < 0.00001f) return;
             var toward = reach / distance;
-            var side = upper.position - start;
+            var side = forearm.position - shoulder;
             side -= toward * Vector3.Dot(side, toward);
             // When the shoulder, elbow and goal are collinear, the elbow side is undefined, so a
             // side perpendicular to the reach and the model's forward is used instead.
             if (side.sqrMagnitude < 0.000001f) side = Vector3.Cross(toward, model.forward);
             side.Normalize();
-            float rootLength = leftUpperLength * model.lossyScale.x;
-            float firstLength = leftForearmLength * model.lossyScale.x;
+            float upperLength = leftUpperLength * model.lossyScale.x;
+            float forearmLength = leftForearmLength * model.lossyScale.x;
             // When the goal is beyond the combined arm length, both segments are stretched by the
             // same factor so the hand still lands on the grip; e.g. a reach of 0.66 with lengths
             // 0.3 and 0.3 gives a scale of about 1.1, and the tiny addend keeps the triangle from
             // collapsing to a zero-height elbow.
-            float scale = Mathf.Max(1f, distance / (rootLength + firstLength) + 0.00001f);
-            float a = rootLength * scale, b = firstLength * scale;
+            float scale = Mathf.Max(1f, distance / (upperLength + forearmLength) + 0.00001f);
+            float a = upperLength * scale, b = forearmLength * scale;
             // Law of cosines: along is the elbow's distance from the shoulder measured along the
             // reach line, and the square root below gives its sideways offset toward the current
             // elbow side.
             float along = (a * a - b * b + distance * distance) / (2f * distance);
-            var elbow = start + toward * along
+            var elbow = shoulder + toward * along
                 + side * Mathf.Sqrt(Mathf.Max(0f, a * a - along * along));
-            right.rotation = Quaternion.FromToRotation(right.up, elbow - start) * right.rotation;
-            upper.rotation = Quaternion.FromToRotation(upper.up, goal - elbow) * upper.rotation;
+            arm.rotation = Quaternion.FromToRotation(arm.up, elbow - shoulder) * arm.rotation;
+            forearm.rotation = Quaternion.FromToRotation(forearm.up, goal - elbow) * forearm.rotation;
             var scaleUpper = bindScale[3];
             var scaleLower = bindScale[5];
             // The stretch is applied only along the bone's Y axis, the same axis the
             // FromToRotation calls aim along, and it starts from the bind scale so stretching
             // never accumulates across frames.
-            scaleUpper.y *= scale; right.localScale = scaleUpper;
-            scaleLower.y *= scale; upper.localScale = scaleLower;
-            upper.position = elbow; lower.rotation = hold;
+            scaleUpper.y *= scale; arm.localScale = scaleUpper;
+            scaleLower.y *= scale; forearm.localScale = scaleLower;
+            forearm.position = elbow; hand.rotation = hold;
             // The hand is a child of both arm bones, so their turn and stretch above also turn and
             // skew it: its grip axis is aligned again in the forearm's space, where the stretch is
             // undone, and then its palm is put back on the grip.
-            lower.localRotation = Quaternion.FromToRotation(lower.localRotation * Vector3.Scale(lower.localScale, leftAxis),
-                lower.parent.worldToLocalMatrix.MultiplyVector(axis)) * lower.localRotation;
-            lower.position = palm - lower.TransformVector(leftPalm);
+            hand.localRotation = Quaternion.FromToRotation(hand.localRotation * Vector3.Scale(hand.localScale, leftAxis),
+                hand.parent.worldToLocalMatrix.MultiplyVector(axis)) * hand.localRotation;
+            hand.position = palm - hand.TransformVector(leftPalm);
         }
 
         public void Apply(float dt, float walk, bool blocking, float clock)
@@ -445,8 +445,8 @@ namespace Jalrotec
                     bones[n].localRotation = Quaternion.Slerp(start[n], bones[n].localRotation, response);
                     bones[n].localPosition = Vector3.Lerp(startPosition[n], bones[n].localPosition, response);
                 }
-                float legs = clock * 8.8f;
-                float stride = Mathf.Sin(legs) * 15f * walk;
+                float gait = clock * 8.8f;
+                float stride = Mathf.Sin(gait) * 15f * walk;
                 bones[8].localRotation *= Quaternion.Euler(stride, 0, 0);
                 bones[9].localRotation *= Quaternion.Euler(-stride, 0, 0);
                 // Weapon users skip the arm swing, because EnforceGrip overwrites the arms to hold
@@ -463,26 +463,26 @@ namespace Jalrotec
                 bones[12].localRotation *= Quaternion.Euler(4f + Mathf.Max(0f, -stride) * 1.05f, 0, 0);
                 bones[13].localRotation *= Quaternion.Euler(-5f - Mathf.Max(0f, stride) * 0.55f, 0, 0);
                 bones[14].localRotation *= Quaternion.Euler(-5f - Mathf.Max(0f, -stride) * 0.55f, 0, 0);
-                model.localPosition = Vector3.up * (Mathf.Abs(Mathf.Cos(legs)) * 0.028f * walk);
+                model.localPosition = Vector3.up * (Mathf.Abs(Mathf.Cos(gait)) * 0.028f * walk);
                 EnforceGrip();
                 return;
             }
-            float attack = Windup + Swing;
-            float recoveryStart = attack + Follow;
+            float swingEnd = Windup + Swing;
+            float recoveryStart = swingEnd + Follow;
             float phase;
             // The normalized clip phase is split as 0–0.28 windup, 0.28–0.60 swing, 0.60–0.72
             // follow and 0.72–1 recovery; a prepared special holds the windup at 0.28 so it starts
             // already cocked.
             if (Elapsed < Windup) phase = prepared ? 0.28f : Mathf.Lerp(0f, 0.28f, Elapsed / Windup);
-            else if (Elapsed < attack) phase = Mathf.Lerp(0.28f, 0.60f, (Elapsed - Windup) / Swing);
-            else if (Elapsed < recoveryStart) phase = Mathf.Lerp(0.60f, 0.72f, (Elapsed - attack) / Follow);
+            else if (Elapsed < swingEnd) phase = Mathf.Lerp(0.28f, 0.60f, (Elapsed - Windup) / Swing);
+            else if (Elapsed < recoveryStart) phase = Mathf.Lerp(0.60f, 0.72f, (Elapsed - swingEnd) / Follow);
             else phase = Mathf.Lerp(0.72f, 1f, (Elapsed - recoveryStart) / Recovery);
             // Taekwondo strikes and extras, but not the guard clip, replace the swing and follow
             // with a slower stretch from 0.4336 to 0.535 after impact, holding the kick extended
             // until half the follow time has passed.
             if (taekwondo && (clip < strikeCount || clip >= strikeCount + 2))
             {
-                float holdEnd = attack + Follow * 0.5f;
+                float holdEnd = swingEnd + Follow * 0.5f;
                 if (Elapsed >= ImpactTime && Elapsed < holdEnd)
                     phase = Mathf.Lerp(0.4336f, 0.535f, (Elapsed - ImpactTime) / (holdEnd - ImpactTime));
                 else if (Elapsed >= holdEnd && Elapsed < recoveryStart)
@@ -491,8 +491,8 @@ namespace Jalrotec
             // The heavy sweep plays only the 0.36–1 part of the first extra clip, holding 0.36
             // through the whole windup.
             if (horizontalHeavy) phase = Elapsed < Windup ? 0.36f
-                : Elapsed < attack ? Mathf.Lerp(0.36f, 0.5133333f, (Elapsed - Windup) / Swing)
-                : Elapsed < recoveryStart ? Mathf.Lerp(0.5133333f, 0.6f, (Elapsed - attack) / Follow)
+                : Elapsed < swingEnd ? Mathf.Lerp(0.36f, 0.5133333f, (Elapsed - Windup) / Swing)
+                : Elapsed < recoveryStart ? Mathf.Lerp(0.5133333f, 0.6f, (Elapsed - swingEnd) / Follow)
                 : Mathf.Lerp(0.6f, 1f, (Elapsed - recoveryStart) / Recovery);
             Sample(clip, phase);
             // The heavy sweep blends from the remembered pose over its whole windup; every other
@@ -511,7 +511,7 @@ namespace Jalrotec
             if (!trail) return;
             // The trail is shown only while the blade swings, plus 0.035 seconds after, and needs
             // at least two points to draw a segment.
-            bool visible = Elapsed >= Windup && Elapsed <= attack + 0.035f;
+            bool visible = Elapsed >= Windup && Elapsed <= swingEnd + 0.035f;
             if (visible && dt > 0f)
             {
                 trailPoints.Add(Tip);

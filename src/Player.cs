@@ -451,7 +451,7 @@ namespace Jalrotec
                 return;
             }
             if ((input.Light || input.Heavy) && ((!Sword.Active && AttackCooldown <= 0) || Sword.Finished)) Attack(input.Heavy);
-            else if ((input.Light || input.Heavy) && input.Light && !input.Heavy && !heavyHit && swordBasic && Sword.Step < Sword.Strikes)
+            else if (input.Light && !input.Heavy && !heavyHit && swordBasic && Sword.Step < Sword.Strikes)
             { swordQueued = true; swordQueuedHeavy = false; }
             if (swordQueued && Sword.CanChain) Attack(swordQueuedHeavy);
             if (Sword.Finished) { Sword.End(); swordBasic = swordQueued = false; Combo = 0; }
@@ -477,20 +477,20 @@ namespace Jalrotec
             bool iai = Character == 0 && (heavy || (!dashHit && Combo == 3));
             if (iai) heavyHit = true;
             bool dashClip = dashHit && Sword != null && Sword.HasSpecial(DashClip) && !heavy;
-            bool branchClip = !dashClip && !iai && Combo == (Sword != null ? Sword.Strikes : 3);
-            finisherHit = branchClip;
-            float branchScale = branchClip ? Character == 2 && !heavy ? 2f : 1.75f : 1;
+            bool finisherClip = !dashClip && !iai && Combo == (Sword != null ? Sword.Strikes : 3);
+            finisherHit = finisherClip;
+            float finisherScale = finisherClip ? Character == 2 && !heavy ? 2f : 1.75f : 1;
             // Example: a finisher with the buff deals Spec.Damage times 1.75 times 1.4, which is
             // 2.45 times. Heavy hits for characters 1 and 2 are replaced on the next line.
-            hitPower = Spec.Damage * (iai ? .85f : heavy ? AerialTime : 1) * (!iai && dashHit ? Character == 2 ? 1.8f : 1.35f : 1) *
-                       branchScale * (Buff > 0 ? 1.4f : 1);
+            hitPower = Spec.Damage * (iai ? .85f : heavy ? 1.55f : 1) * (!iai && dashHit ? Character == 2 ? 1.8f : 1.35f : 1) *
+                       finisherScale * (Buff > 0 ? 1.4f : 1);
             if (heavy && Character != 0) hitPower = Spec.Damage * 1.5f * (Buff > 0 ? 1.4f : 1);
-            hitReach = Spec.Reach + (heavy ? .4f : 0) + (dashHit ? .65f : 0) + (branchClip ? .35f : 0) + (Buff > 0 ? .65f : 0);
+            hitReach = Spec.Reach + (heavy ? .4f : 0) + (dashHit ? .65f : 0) + (finisherClip ? .35f : 0) + (Buff > 0 ? .65f : 0);
             if (iai) hitReach = Spec.Reach + 1 + (Buff > 0 ? .65f : 0);
             AttackCooldown = heavy ? .65f : Character == 2 ? .29f : .38f;
             hitDelay = heavy ? .25f : .1f;
             pendingHit = true;
-            AttackPose = .42f;
+            AttackPose = StrikeTime;
             if (Sword != null)
             {
                 if (iai) Sword.BeginHeavySweep(heavy ? 0 : Combo);
@@ -515,16 +515,16 @@ namespace Jalrotec
                 AttackPose = 0;
                 AttackCooldown = Sword.Duration;
                 if (dashClip || iai) hitDelay = Sword.ImpactTime;
-                if (branchClip) Game.Effects.Ripple(Position + Vector3.up * .15f, Spec.Color, 1.6f, Sword.Windup);
+                if (finisherClip) Game.Effects.Ripple(Position + Vector3.up * .15f, Spec.Color, 1.6f, Sword.Windup);
             }
-            Game.Sound.Swing(Character, heavy || iai || branchClip || dashClip);
+            Game.Sound.Swing(Character, heavy || iai || finisherClip || dashClip);
         }
 
         void SpinBeatBegin()
         {
             Sword.BeginTimed(2, SpinBeat[0], SpinBeat[1], SpinBeat[2], SpinBeat[3]);
             spinStage++;
-            hitPower = Spec.Damage * AerialTime * (Buff > 0 ? 1.4f : 1);
+            hitPower = Spec.Damage * 1.55f * (Buff > 0 ? 1.4f : 1);
             hitReach = Spec.Reach + 1.7f;
             heavyHit = skillHit = true; finisherHit = counterHit = iaiHit = dashHit = false; counterTarget = null;
             radialHit = true; rushHit = false;
@@ -655,20 +655,20 @@ namespace Jalrotec
             // A just-guard needs all of: guard held for at most 0.18 s, the hit from the front
             // half, a blockable hit, and the Swift stance. Hard stance was already made
             // unblockable above, so it can only be blocked late, never parried.
-            bool canBlock = Blocking && blockAge <= .18f && hitFront && !unblockable && stance == Stance.Swift;
+            bool justGuard = JustGuardWindow && hitFront && !unblockable && stance == Stance.Swift;
             // A parry ward (Counter > 0) deflects any hit, even unblockable ones from behind. A
             // just-guard deflects only under the rule above. Both end in the same counterattack.
-            if (!Dead && (Counter > 0 || canBlock))
+            if (!Dead && (Counter > 0 || justGuard))
             {
                 // CancelStrike runs first because it clears counterHit, pendingHit and
                 // counterTarget. Those are set again a few lines below, so this order must stay.
                 CancelStrike();
                 Counter = 0;
                 Invulnerable = .5f; HurtCooldown = .4f;
-                Qi = Mathf.Min(100, Qi + (canBlock ? 14 : 22));
+                Qi = Mathf.Min(100, Qi + (justGuard ? 14 : 22));
                 Blocking = false;
                 DashRemaining = weaveWindow = hurtRemaining = 0;
-                Game.Effects.Label(Position + Vector3.up * 2.5f, canBlock ? "柔 되받아치기" : "흘리기", Stances.Tint(Stance.Soft));
+                Game.Effects.Label(Position + Vector3.up * 2.5f, justGuard ? "柔 되받아치기" : "흘리기", Stances.Tint(Stance.Soft));
                 Face(origin - Position, 1);
                 counterTarget = Game.NearestEnemy(origin, 3.2f) ?? Game.NearestEnemy(Position, 4.5f);
                 counterHit = pendingHit = true;
@@ -895,7 +895,7 @@ namespace Jalrotec
                 DashRemaining = .2f;
                 Invulnerable = .3f;
             }
-            SkillCooldown = 5; AttackCooldown = .55f; AttackPose = .42f;
+            SkillCooldown = 5; AttackCooldown = .55f; AttackPose = StrikeTime;
             pendingHit = true; hitDelay = .15f; heavyHit = skillHit = true; finisherHit = counterHit = radialHit = rushHit = false; counterTarget = null;
             iaiHit = Character == 0 && index == 1;
             if (iaiHit)
