@@ -97,7 +97,7 @@ namespace Jalrotec
 
         public const string VictoryNarration = "좀비 로드가 무너지고, 대성당에 정적이 돌아왔다.\n신부의 기록은 네 개의 사슬을 가리킨다.\n세 사람은 서로 다른 길로 발걸음을 옮긴다.";
         /// <summary>
-        /// One line per fighter, presumably in the order of Fighters. Keep the count equal to
+        /// One line per fighter, in the order of Fighters. Keep the count equal to
         /// Fighters.Length.
         /// </summary>
         public static readonly string[] FinalLines =

@@ -631,7 +631,7 @@ namespace Jalrotec
         public Enemy Ambush(EnemyKind kind, float x, float side)
         {
             // Spawn clamps the position to the play strip. The transform is then moved out to z
-            // ±10.2 off the strip, and Entry presumably walks it back in, since ClampEnemy allows
+            // ±10.2 off the strip, and Entry walks it back in, since ClampEnemy allows
             // ±10.6 while entering.
             var enemy = Spawn(kind, new Vector3(x, 0f, side * 6.4f));
             enemy.transform.position = new Vector3(x, 0f, side * 10.2f);
