@@ -137,7 +137,7 @@ namespace Jalrotec
             Hero = new GameObject("Player " + GameData.Fighters[id].Name).AddComponent<Player>();
             Hero.Init(this, id);
             foreach (var child in Hero.GetComponentsInChildren<Transform>(true))
-                child.gameObject.layer = 8;
+                child.gameObject.layer = WorldBuilder.FigureLayer;
             // Only the title screen uses the enlarged showcase pose. Callers in play set their own
             // position and a scale of 1.
             if (Mode == GameMode.Title)
@@ -340,7 +340,7 @@ namespace Jalrotec
             bool showBackdrop = Mode == GameMode.Title && TitleStep > 0;
             // On the title screen the camera renders only layer 8, where CreateHero puts the
             // hero's whole hierarchy.
-            World.Camera.cullingMask = Mode == GameMode.Title ? 1 << 8 : -1;
+            World.Camera.cullingMask = Mode == GameMode.Title ? 1 << WorldBuilder.FigureLayer : -1;
             if (World.Backdrop && World.Backdrop.activeSelf != showBackdrop)
                 World.Backdrop.SetActive(showBackdrop);
             World.Tick(Mode == GameMode.Title ? Vector3.one : Hero.Position, dt, BossStarted, Mode == GameMode.Title);
@@ -720,7 +720,7 @@ namespace Jalrotec
             RelicReceived = true;
             Hero.HP = Hero.MaxHP;
             Hero.Qi = Mathf.Max(Hero.Qi, 25f);
-            Save.silver += 100;
+            Save.silver += GameData.WelcomeSilver;
             Notify("신부: 성유물과 은화 100을 받으세요. 상점에서 첫 기술을 배울 수 있습니다.", 7f);
             Sound.Chime();
         }
