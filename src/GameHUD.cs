@@ -110,7 +110,7 @@ namespace Jalrotec {
    string line = Soundscape.ArrivalText(g.OpeningTime);
    // The caption box shows only from 0.15 s to 9.5 s, so it appears after the black starts lifting
    // and leaves before the bars finish fading.
-   if (g.OpeningTime >= .15f && g.OpeningTime < 9.5f) { Fill(250, 718, 1100, 61, new Color(.018f, .015f, .021f, 0.82f)); Text(line, 270, 735, 1060, 34, 24, parchment, TextAnchor.MiddleCenter); }
+   if (g.OpeningTime >= Soundscape.NarrationStart && g.OpeningTime < 9.5f) { Fill(250, 718, 1100, 61, new Color(.018f, .015f, .021f, 0.82f)); Text(line, 270, 735, 1060, 34, 24, parchment, TextAnchor.MiddleCenter); }
    // This full-screen black is drawn last so it covers everything, going from opaque at 0 s to
    // clear at 0.45 s.
    Fill(0, 0, 1600, 900, new Color(.015f, .012f, .018f, 1f - Mathf.Clamp01(g.OpeningTime / .45f)));
@@ -120,7 +120,7 @@ namespace Jalrotec {
    Fill(0, 0, 700, 900, new Color(.025f, .032f, .044f, .92f)); Fill(700, 0, 2, 900, new Color(.65f, .49f, .26f, .25f));
    Eclipse(702, 898, 0, 0, 0, false);
    Fill(754, 44, 196, 36, new Color(.055f, .065f, .085f, 0.9f)); Text("CHAPTER I", 754, 52, 196, 22, 15, gold, TextAnchor.MiddleCenter);
-   if (g.TitleStep == 2) { Fill(1300, 44, 196, 36, new Color(.055f, .065f, .085f, 0.9f)); Text(g.Rules.Difficulty.ToString().ToUpperInvariant(), 1300, 52, 196, 22, 14, Grim((int)g.Save.difficulty), TextAnchor.MiddleCenter); }
+   if (g.TitleStep == 2) { Fill(1300, 44, 196, 36, new Color(.055f, .065f, .085f, 0.9f)); Text(g.Rules.Difficulty.ToString().ToUpperInvariant(), 1300, 52, 196, 22, 14, DifficultyColor((int)g.Save.difficulty), TextAnchor.MiddleCenter); }
    FighterSpec f = GameData.Fighters[g.Selected];
    FadeDown(700, 600, 900, 140, new Color(.022f, .028f, .04f, .92f));
    Fill(700, 740, 900, 160, new Color(.022f, .028f, .04f, .92f));
@@ -135,7 +135,7 @@ namespace Jalrotec {
   /// <summary>
   /// Difficulty 0 is green, 1 is pale, and any other value is red.
   /// </summary>
-  static Color Grim(int d) { return d == 1 ? new Color(.84f, .82f, .74f) : d == 0 ? new Color(.66f, .85f, .68f) : new Color(.94f, .46f, .4f); }
+  static Color DifficultyColor(int d) { return d == 1 ? new Color(.84f, .82f, .74f) : d == 0 ? new Color(.66f, .85f, .68f) : new Color(.94f, .46f, .4f); }
   static readonly string[] Grade = { "初", "常", "獄" };
   void Breadcrumb(int step) {
    string[] names = { "무도가", "난이도" };
@@ -146,11 +146,11 @@ namespace Jalrotec {
    }
    Text("Esc   뒤로", 459, 58, 124, 26, 14, muted, TextAnchor.MiddleRight);
   }
-  void Step(string label, Rect r, System.Action go) {
+  void Step(string label, Rect r, System.Action onClick) {
    bool hover = r.Contains(Event.current.mousePosition);
    Fill(r.x, r.y, r.width, r.height, hover ? new Color(.42f, .29f, .15f, .95f) : new Color(.29f, .2f, .11f, .92f)); Border(r, gold);
    Text(label, r.x, r.y + r.height * .5f - 17, r.width, 34, 22, parchment, TextAnchor.MiddleCenter);
-   if (GUI.Button(r, "", GUIStyle.none)) go();
+   if (GUI.Button(r, "", GUIStyle.none)) onClick();
   }
   // Same rows for fighter and difficulty—line list, not cards.
   bool ChoiceRow(Rect r, string mark, string title, string sub, Color accent, bool on) {
@@ -173,9 +173,9 @@ namespace Jalrotec {
   // First screen: the title over the night.
   void TitleHome() {
    if (titleArt != null) {
-    Color wb = GUI.color; GUI.color = new Color(.58f, .47f, .49f, 1f);
+    Color old = GUI.color; GUI.color = new Color(.58f, .47f, .49f, 1f);
     GUI.DrawTexture(new Rect(0, 0, 1600, 900), titleArt, ScaleMode.ScaleAndCrop);
-    GUI.color = wb;
+    GUI.color = old;
     Fill(0, 0, 1600, 900, new Color(.03f, .008f, .014f, .42f));
     Vignette(0, 1600, new Color(.03f, .007f, .012f, .95f));
    } else {
@@ -217,12 +217,12 @@ namespace Jalrotec {
   void TitleNight() {
    Breadcrumb(2);
    string[] mood = { "액션 게임이 처음이라면. 적의 공격에 붉은 예고가 뜨고,\n쓰러져도 같은 구역에서 다시 일어선다.", "설계한 그대로의 밤. 동시에 달려드는 적은 둘까지고,\n나머지는 주위를 맴돈다.", "한 번 끝내 본 사람에게. 예고는 없고 적은 더 깔린다.\n셋이 한꺼번에 달려들고 은화는 마른다." };
-   string[] weight = { "입문", "기준", "지옥" };
+   string[] names = { "입문", "기준", "지옥" };
    int d = (int)g.Save.difficulty;
    Text("어떤 밤을 걸을 것인가", 88, 120, 510, 30, 18, gold);
-   Text(Grade[d], 88, 160, 92, 84, 60, Grim(d));
+   Text(Grade[d], 88, 160, 92, 84, 60, DifficultyColor(d));
    Text(((Difficulty)d).ToString().ToUpperInvariant(), 186, 170, 404, 44, 34, parchment);
-   Text(weight[d], 186, 220, 404, 30, 19, gold);
+   Text(names[d], 186, 220, 404, 30, 19, gold);
    Text(mood[d], 88, 272, 510, 60, 17, muted);
    Fill(88, 354, 495, 1, Hair);
    Text(g.Rules.Description, 88, 372, 510, 28, 17, parchment);
@@ -230,7 +230,7 @@ namespace Jalrotec {
    for (int i = 0; i < 3; i++) {
     DifficultyRules rule = StageRules.For((Difficulty)i);
     // The scales are shown as whole percentages, so an EnemyHealthScale of 1.25 reads "125%".
-    if (ChoiceRow(new Rect(88, 438 + i * 62, 495, 56), Grade[i], ((Difficulty)i).ToString().ToUpperInvariant() + "   " + weight[i], "적 체력 " + Mathf.RoundToInt(rule.EnemyHealthScale * 100) + "%  ·  피해 " + Mathf.RoundToInt(rule.EnemyDamageScale * 100) + "%  ·  협공 " + rule.AttackTokens + "명", Grim(i), d == i)) g.SelectDifficulty(i);
+    if (ChoiceRow(new Rect(88, 438 + i * 62, 495, 56), Grade[i], ((Difficulty)i).ToString().ToUpperInvariant() + "   " + names[i], "적 체력 " + Mathf.RoundToInt(rule.EnemyHealthScale * 100) + "%  ·  피해 " + Mathf.RoundToInt(rule.EnemyDamageScale * 100) + "%  ·  협공 " + rule.AttackTokens + "명", DifficultyColor(i), d == i)) g.SelectDifficulty(i);
    }
    Text(GameData.Fighters[g.Selected].Name + "  ·  새 게임: 은화 0 · 기술 미해금", 88, 636, 510, 26, 15, muted);
    Text(g.Controls.UsingPad ? "스틱 좌우  난이도 고르기        A  시작" : "← →  난이도 고르기        Enter  시작", 88, 766, 510, 26, 15, muted);
@@ -240,10 +240,9 @@ namespace Jalrotec {
    GUI.BeginGroup(new Rect(x, 0, w, 900));
    float t = Time.unscaledTime;
    if (moon) { Disc(mx, my, r * 2.5f, new Color(.44f, .06f, .05f, .055f)); Disc(mx, my, r * 1.7f, new Color(.52f, .08f, .06f, .075f)); Disc(mx, my, r * 1.2f, new Color(.58f, .1f, .07f, .1f)); Disc(mx, my, r, new Color(.4f, .075f, .065f, .8f)); Disc(mx - r * .3f, my - r * .24f, r * .86f, new Color(.13f, .035f, .045f, .55f)); }
-   // Band's first argument is horizontal. Each of the seven 520-wide bands sweeps from -520 to
-   // w + 340, so it enters and leaves fully outside the group. Speed and phase differ per index
-   // so they never move in step.
-   for (int i = 0; i < 7; i++) { float y = Mathf.Repeat(t * (.021f + i * .0075f) + i * .37f, 1) * (w + 860) - 520; float a = .024f + .015f * Mathf.Sin(t * .35f + i * 1.9f); Band(y, 142 + i * 72, 520, 34 + i * 12, new Color(.62f, .27f, .25f, Mathf.Max(0, a))); }
+   // Each of the seven 520-wide bands sweeps from -520 to w + 340, so it enters and leaves fully
+   // outside the group. Speed and phase differ per index so they never move in step.
+   for (int i = 0; i < 7; i++) { float bandX = Mathf.Repeat(t * (.021f + i * .0075f) + i * .37f, 1) * (w + 860) - 520; float a = .024f + .015f * Mathf.Sin(t * .35f + i * 1.9f); Band(bandX, 142 + i * 72, 520, 34 + i * 12, new Color(.62f, .27f, .25f, Mathf.Max(0, a))); }
    GUI.EndGroup(); Vignette(x, w, new Color(.048f, .011f, .017f, .9f)); }
   void Vignette(float x, float w, Color murk) {
    GUI.BeginGroup(new Rect(x, 0, w, 900));
@@ -256,8 +255,7 @@ namespace Jalrotec {
    // not 0.
    Player p = g.Hero; Fill(32, 30, 375, 147, panel); Fill(32, 30, 4, 147, p.Spec.Color);
    Text(p.Spec.Name, 55, 46, 210, 32, 25, parchment);
-   Difficulty rank = g.Rules.Difficulty;
-   Text(rank.ToString().ToUpperInvariant(), 291, 50, 90, 22, 13, gold, TextAnchor.MiddleRight);
+   Text(g.Rules.Difficulty.ToString().ToUpperInvariant(), 291, 50, 90, 22, 13, gold, TextAnchor.MiddleRight);
    Bar(new Rect(55, 91, 326, 13), p.HP / p.MaxHP, red); Text("체력", 55, 109, 60, 23, 13, muted); Text(Mathf.CeilToInt(p.HP) + " / " + p.MaxHP, 252, 109, 130, 23, 13, parchment, TextAnchor.MiddleRight);
    // Qi is read on a 0 to 100 scale. Bar clamps anything above 100 to a full bar.
    Bar(new Rect(55, 143, 326, 5), p.Qi / 100, p.Spec.Color); Text("기  " + Mathf.FloorToInt(p.Qi), 55, 152, 130, 20, 12, muted);
@@ -281,14 +279,14 @@ namespace Jalrotec {
    }
    // Each total is the full length of that state. The bar clamps, so a value above its total still
    // shows as full.
-   Color soon = new Color(.45f, .85f, 1); if (p.Counter > 0) Badge("흘리기 · 반격 가능", p.Counter, 1.4f, soon);
+   Color cyan = new Color(.45f, .85f, 1); if (p.Counter > 0) Badge("흘리기 · 반격 가능", p.Counter, 1.4f, cyan);
    if (p.Buff > 0) Badge("목검 강화 · 공격력·리치↑", p.Buff, 8f, gold);
    if (p.ChargeReady > 0) Badge("콤보 차지 · 강공격 홀드", p.ChargeReady, 8f, gold);
-   if (p.GlideRemaining > 0) Badge("활공 · 방향 조절 가능", p.GlideRemaining, 1.4f, soon);
+   if (p.GlideRemaining > 0) Badge("활공 · 방향 조절 가능", p.GlideRemaining, 1.4f, cyan);
    // The weave readout exists only for fighter index 2 from skill level 2 upward. Active beats
    // cooldown, which beats the ready line.
    if (p.Character == 2 && p.SkillLevel >= 2) {
-    if (p.WeaveRemaining > 0) Badge("위빙 카운터 · 반격 가능", p.WeaveRemaining, .3f, soon);
+    if (p.WeaveRemaining > 0) Badge("위빙 카운터 · 반격 가능", p.WeaveRemaining, .3f, cyan);
     else if (p.WeaveCooldown > 0) Badge("위빙 카운터 · 재사용 대기", p.WeaveCooldown, 4f, muted);
     // Ready: a single line, no countdown.
     else { Fill(32, buffY, 375, 38, panel); Text("위빙 카운터 · 대시하면 활성화", 55, buffY + 6, 326, 26, 15, muted); }
@@ -298,8 +296,8 @@ namespace Jalrotec {
    Text(objective, 1204, 85, 340, 26, 17, gold);
    // Before the gargoyles: kills against the threshold. After them: the live regulars and the
    // gargoyles that are not dead. In the boss fight: a fixed hint.
-   string yard = !g.BossStarted ? (!g.GargoylesSummoned ? "처치 " + g.Kills + " / " + g.Rules.KillThreshold + "   ·   가고일 난입까지" : "잔여 적 " + g.LiveRegulars + "  ·  가고일 " + g.Enemies.FindAll(e => e && e.Mini && !e.Dead).Count) : "소환 중 방어 약화 · 부패 장판은 회피";
-   Text(yard, 1204, 119, 340, 23, 13, muted);
+   string tally = !g.BossStarted ? (!g.GargoylesSummoned ? "처치 " + g.Kills + " / " + g.Rules.KillThreshold + "   ·   가고일 난입까지" : "잔여 적 " + g.LiveRegulars + "  ·  가고일 " + g.Enemies.FindAll(e => e && e.Mini && !e.Dead).Count) : "소환 중 방어 약화 · 부패 장판은 회피";
+   Text(tally, 1204, 119, 340, 23, 13, muted);
    // Journey: progress along the course up to x = 148, with its rest points marked.
    float progress = Mathf.Clamp01(p.Position.x / 148f); Fill(455, 47, 670, 2, new Color(.7f, .6f, .4f, .28f)); Fill(455, 47, 670f * progress, 2, gold);
    // Markers sit at fractions of 148: 0.2297 is x 34, 0.5 is x 74, 0.7905 is x 117. Starting 4 px
@@ -366,7 +364,7 @@ namespace Jalrotec {
    if (g.Hero.SkillLevel == 2) desc[3] = g.Selected == 0 ? "8초간 공격력·리치 강화" : g.Selected == 1 ? "방향 조절 활공 · 공격하면 착지" : "강공격 홀드 후 놓으면 차지 강타";
    if (g.Hero.SkillLevel == 3) desc[3] = g.Selected == 0 ? "전방 직선을 가르는 일섬 · 기 100" : g.Selected == 1 ? "주변을 네 번 쓸어내는 회전 연격 · 기 100" : "한 대상을 몰아붙이는 8연타 · 기 100";
    // The skill row costs 0 once everything is learned.
-   int[] prices = { Price, 80, 60, g.Hero.SkillLevel < 4 ? GameData.SkillPrices[g.Hero.SkillLevel] : 0 };
+   int[] prices = { HealPrice, 80, 60, g.Hero.SkillLevel < 4 ? GameData.SkillPrices[g.Hero.SkillLevel] : 0 };
    for (int i = 0; i < 4; i++) {
     float y = 312 + i * 88; Fill(330, y, 940, 76, new Color(.09f, .105f, .12f, .95f));
     Text(names[i], 355, y + 11, 410, 30, 21, parchment); Text(desc[i], 355, y + 45, 610, 24, 15, muted);
@@ -376,7 +374,7 @@ namespace Jalrotec {
    Text(g.Controls.UsingPad ? "스틱 선택 · A 구매 · B 나가기" : "↑ ↓ 선택 · Enter 구매 · T / Esc 나가기", 337, 704, 620, 30, 15, muted);
    if (Button("다시 거리로 →", new Rect(1010, 693, 230, 47), focused == 4)) g.Mode = GameMode.Playing;
   }
-  const int Price = 120;
+  const int HealPrice = 120;
   void Pause() {
    Scrim(); Fill(510, 170, 580, 570, ink); Text("잠시, 숨을 고르다", 545, 222, 510, 55, 37, parchment, TextAnchor.MiddleCenter); Text("저장 지점  ·  " + g.CheckpointName, 545, 292, 510, 33, 17, gold, TextAnchor.MiddleCenter);
    string[] names = { "계속하기", "체크포인트에서 다시 시작", "타이틀로 돌아가기" };
