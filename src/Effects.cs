@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Jalrotec
 {
     /// <summary>
-    /// Impact reads movement through lasting trails and color instead of tiny flashes.
+    /// Combat effects: impact reads movement through lasting trails and color.
     /// </summary>
     public class Effects : MonoBehaviour
     {
@@ -133,7 +133,7 @@ namespace Jalrotec
             return Art.Line(name, points, color, width, true);
         }
 
-        /// <summary>The impact is a flash fused to the struck point, not a loose sprite.</summary>
+        /// <summary>The impact is a flash fused to the struck point.</summary>
         public void Impact(Vector3 p, Vector3 direction, float power, Color color)
         {
             // When an imported effect spawns, it replaces all of the built-in flash, bloom and
@@ -212,7 +212,7 @@ namespace Jalrotec
             flares.Add(new Glow { light = light, life = life, power = power });
         }
 
-        /// <summary>A vivid language for a successfully guarded blow.</summary>
+        /// <summary>Spawns the imported guard burst at a blocked blow.</summary>
         public void GuardImpact(Vector3 p) => Imported.Spawn(p, Game.World.Camera.transform.rotation, 0.3f, Game.Hero.Character, true);
 
         public bool TryHazardEscape(Vector3 position, out Vector3 direction)

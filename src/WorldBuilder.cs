@@ -19,19 +19,19 @@ public class WorldBuilder : MonoBehaviour {
  public Vector3 BusExit=>ArrivalBus.position+new Vector3(2.65f,.72f,-1f);public Bounds BusBounds=>new(ArrivalBus.position+new Vector3(0,1.65f,0),new(8,3.3f,2.55f));
  void BuildArrivalBus(){ArrivalBus=new GameObject("Martial arts tour bus").transform;ArrivalBus.SetParent(transform,false);ArrivalBus.localPosition=new Vector3(-2.1f,0,5.15f);
   // Coach-tour proportions: low wine body, ivory roof, tinted windows and a luggage bay, parked on the approach typical of a night city bus.
-  Material pawtMat=Art.Mat("Tour bus ivory",new Color(.63f,.64f,.58f)),wine=Art.Mat("Tour bus wine stripe",new Color(.27f,.065f,.075f)),glass=Art.Mat("Tour bus blue glass",new Color(.055f,.13f,.18f)),black=Art.Mat("Bus rubber",new Color(.018f,.023f,.026f)),steel=Art.Mat("Bus brushed steel",new Color(.32f,.37f,.40f)),lamp=Art.Mat("Bus headlamp",new Color(.9f,.76f,.47f),true),amber=Art.Mat("Bus cabin warm light",new Color(.74f,.42f,.16f),true),red=Art.Mat("Bus tail lamp",new Color(.65f,.03f,.025f),true);
-  void Part(string name,Vector3 position,Vector3 size,Material material){GameObject part=Art.Box(name,position,size,material,ArrivalBus);merge.Add(part);}
+  Material ivory=Art.Mat("Tour bus ivory",new Color(.63f,.64f,.58f)),wine=Art.Mat("Tour bus wine stripe",new Color(.27f,.065f,.075f)),glass=Art.Mat("Tour bus blue glass",new Color(.055f,.13f,.18f)),black=Art.Mat("Bus rubber",new Color(.018f,.023f,.026f)),steel=Art.Mat("Bus brushed steel",new Color(.32f,.37f,.40f)),lamp=Art.Mat("Bus headlamp",new Color(.9f,.76f,.47f),true),amber=Art.Mat("Bus cabin warm light",new Color(.74f,.42f,.16f),true),red=Art.Mat("Bus tail lamp",new Color(.65f,.03f,.025f),true);
+  void Part(string name,Vector3 position,Vector3 size,Material material){merge.Add(Art.Box(name,position,size,material,ArrivalBus));}
   // A shipped model replaces the fallback primitives; primitives remain for projects imported without its texture/mesh.
   var modelPrefab=Resources.Load<GameObject>("Environment/ArrivalBus");UsingImportedBus=modelPrefab;
   if(modelPrefab)Instantiate(modelPrefab,ArrivalBus,false);else{
    // Two-part body: luggage compartment with narrow service doors and a windowed passenger cabin.
    Part("Bus chassis",new Vector3(0,.57f,0),new Vector3(7.7f,.26f,2.3f),black);
-   Part("Bus luggage body",new Vector3(-.95f,1.06f,0),new Vector3(5.9f,.86f,2.48f),pawtMat);Part("Bus front nose",new Vector3(3.57f,1.03f,0),new Vector3(.85f,.8f,2.48f),pawtMat);
-   Part("Passenger aisle floor",new Vector3(0,.91f,0),new Vector3(7.7f,.1f,2.25f),black);Part("Tour bus roof",new Vector3(0,3.03f,0),new Vector3(7.9f,.25f,2.5f),pawtMat);Part("Roof air conditioning",new Vector3(-.7f,3.23f,0),new Vector3(2.1f,.25f,1.38f),steel);
-   Part("Rear wall",new Vector3(-3.9f,1.88f,0),new Vector3(.13f,2.25f,2.45f),pawtMat);Part("Rear glass",new Vector3(-3.98f,2.26f,0),new Vector3(.03f,.95f,1.94f),glass);
+   Part("Bus luggage body",new Vector3(-.95f,1.06f,0),new Vector3(5.9f,.86f,2.48f),ivory);Part("Bus front nose",new Vector3(3.57f,1.03f,0),new Vector3(.85f,.8f,2.48f),ivory);
+   Part("Passenger aisle floor",new Vector3(0,.91f,0),new Vector3(7.7f,.1f,2.25f),black);Part("Tour bus roof",new Vector3(0,3.03f,0),new Vector3(7.9f,.25f,2.5f),ivory);Part("Roof air conditioning",new Vector3(-.7f,3.23f,0),new Vector3(2.1f,.25f,1.38f),steel);
+   Part("Rear wall",new Vector3(-3.9f,1.88f,0),new Vector3(.13f,2.25f,2.45f),ivory);Part("Rear glass",new Vector3(-3.98f,2.26f,0),new Vector3(.03f,.95f,1.94f),glass);
    Part("Front windshield",new Vector3(3.87f,2.19f,0),new Vector3(.08f,1.38f,2.23f),glass);Part("Windshield divider",new Vector3(3.93f,2.19f,0),new Vector3(.04f,1.38f,.05f),steel);
-   foreach(int side in new[]{-1,1}){float y=side*1.255f;Part("Coach belt stripe",new Vector3(-.53f,1.3f,y),new Vector3(6.75f,.32f,.035f),wine);Part("Window sill",new Vector3(-.65f,1.66f,y),new Vector3(6.5f,.18f,.08f),pawtMat);
-    for(int i=0;i<5;i++){float x=-3.15f+i*1.19f;Part("Passenger window",new Vector3(x,2.25f,y),new Vector3(1.08f,1.02f,.045f),glass);Part("Window pillar",new Vector3(x-.57f,2.22f,y),new Vector3(.1f,1.25f,.1f),pawtMat);
+   foreach(int side in new[]{-1,1}){float y=side*1.255f;Part("Coach belt stripe",new Vector3(-.53f,1.3f,y),new Vector3(6.75f,.32f,.035f),wine);Part("Window sill",new Vector3(-.65f,1.66f,y),new Vector3(6.5f,.18f,.08f),ivory);
+    for(int i=0;i<5;i++){float x=-3.15f+i*1.19f;Part("Passenger window",new Vector3(x,2.25f,y),new Vector3(1.08f,1.02f,.045f),glass);Part("Window pillar",new Vector3(x-.57f,2.22f,y),new Vector3(.1f,1.25f,.1f),ivory);
      Part("Luggage hatch seam",new Vector3(x,.98f,y),new Vector3(.022f,.57f,.04f),steel);Part("Luggage handle",new Vector3(x+.12f,1.12f,y),new Vector3(.22f,.03f,.045f),steel);}
     // Primitive colliders are removed so the wheels do not block movement. They still go to the
     // merge list with a single material, like the boxes.
@@ -43,7 +43,7 @@ public class WorldBuilder : MonoBehaviour {
   // body both get them.
   Part("Door recess",new Vector3(2.65f,1.66f,.23f),new Vector3(.97f,1.65f,.06f),black);Part("Entrance warm ceiling",new Vector3(2.65f,2.89f,-.7f),new Vector3(.74f,.03f,.54f),amber);
   for(int step=0;step<3;step++)Part("Bus entrance step",new Vector3(2.65f,.21f+step*.21f,-1.54f+step*.25f),new Vector3(.91f,.17f,.48f),steel);
-  Part("Folded open bus door",new Vector3(3.23f,1.82f,-1.27f),new Vector3(.14f,2.05f,.3f),pawtMat);Part("Door front pillar",new Vector3(3.45f,2.03f,-1.24f),new Vector3(.13f,1.94f,.13f),pawtMat);Part("Door rear pillar",new Vector3(2.09f,2.03f,-1.24f),new Vector3(.13f,1.94f,.13f),pawtMat);
+  Part("Folded open bus door",new Vector3(3.23f,1.82f,-1.27f),new Vector3(.14f,2.05f,.3f),ivory);Part("Door front pillar",new Vector3(3.45f,2.03f,-1.24f),new Vector3(.13f,1.94f,.13f),ivory);Part("Door rear pillar",new Vector3(2.09f,2.03f,-1.24f),new Vector3(.13f,1.94f,.13f),ivory);
   Part("Front bumper",new Vector3(4,.64f,0),new Vector3(.18f,.17f,2.52f),steel);Part("Coach radiator grille",new Vector3(4.02f,.97f,0),new Vector3(.04f,.34f,.88f),black);Part("Destination board",new Vector3(3.93f,2.84f,0),new Vector3(.05f,.22f,1.34f),black);
   // The sign is not added to the merge list, so it keeps its own font material and stays a
   // separate object.
@@ -63,7 +63,7 @@ public class WorldBuilder : MonoBehaviour {
  public bool HasVillage=>village;
  // One house = modular walls, windows, roof and balcony pieces from the village library, combined into one mesh per material.
  bool BuildVillageHouse(float x,int index){if(!village)return false;
-  House house;house.dd=this;house.house=new GameObject("Village house "+(index+1));house.house.transform.SetParent(transform,false);house.house.transform.localPosition=new Vector3(x,0,14.2f);
+  House house;house.builder=this;house.root=new GameObject("Village house "+(index+1));house.root.transform.SetParent(transform,false);house.root.transform.localPosition=new Vector3(x,0,14.2f);
   // The pattern repeats every three houses. Index%3==1 gives an 8-wide house; index%3==0 gives a
   // third floor. Depth is always 8 and each floor is 3 high.
   int width=index%3==1?8:6,depth=8,floors=index%3==0?3:2;house.pieces=new List<GameObject>();
@@ -89,20 +89,20 @@ public class WorldBuilder : MonoBehaviour {
   // Every submesh goes into a bucket keyed by its renderer material at the same index. The
   // transform is taken relative to the house root, so the combined mesh lives in house-local
   // space.
-  foreach(var piece in house.pieces)foreach(var mf in piece.GetComponentsInChildren<MeshFilter>()){var materials=mf.GetComponent<MeshRenderer>().sharedMaterials;for(int i=0;i<mf.sharedMesh.subMeshCount;i++){var material=materials[i];if(!groups.TryGetValue(material,out var list))groups.Add(material,list=new List<CombineInstance>());list.Add(new CombineInstance{mesh=mf.sharedMesh,subMeshIndex=i,transform=house.house.transform.worldToLocalMatrix*mf.transform.localToWorldMatrix});}}
+  foreach(var piece in house.pieces)foreach(var mf in piece.GetComponentsInChildren<MeshFilter>()){var materials=mf.GetComponent<MeshRenderer>().sharedMaterials;for(int i=0;i<mf.sharedMesh.subMeshCount;i++){var material=materials[i];if(!groups.TryGetValue(material,out var list))groups.Add(material,list=new List<CombineInstance>());list.Add(new CombineInstance{mesh=mf.sharedMesh,subMeshIndex=i,transform=house.root.transform.worldToLocalMatrix*mf.transform.localToWorldMatrix});}}
   // The 32-bit index format lets a combined house pass 65535 vertices. UploadMeshData(true) drops
   // the CPU copy, so these meshes cannot be read or edited afterwards. VillageBounds starts from
   // the first renderer and is grown from there.
-  foreach(var group in groups){var mesh=new Mesh{name="Village house "+index+" "+group.Key.name,indexFormat=UnityEngine.Rendering.IndexFormat.UInt32};mesh.CombineMeshes(group.Value.ToArray());mesh.UploadMeshData(true);var go=new GameObject(group.Key.name);go.transform.SetParent(house.house.transform,false);go.AddComponent<MeshFilter>().sharedMesh=mesh;var renderer=go.AddComponent<MeshRenderer>();renderer.sharedMaterial=group.Key;renderer.shadowCastingMode=ShadowCastingMode.On;renderer.receiveShadows=true;if(VillageBuildings==0&&VillageBounds.size==Vector3.zero)VillageBounds=renderer.bounds;else{var bounds=VillageBounds;bounds.Encapsulate(renderer.bounds);VillageBounds=bounds;}}
+  foreach(var group in groups){var mesh=new Mesh{name="Village house "+index+" "+group.Key.name,indexFormat=UnityEngine.Rendering.IndexFormat.UInt32};mesh.CombineMeshes(group.Value.ToArray());mesh.UploadMeshData(true);var go=new GameObject(group.Key.name);go.transform.SetParent(house.root.transform,false);go.AddComponent<MeshFilter>().sharedMesh=mesh;var renderer=go.AddComponent<MeshRenderer>();renderer.sharedMaterial=group.Key;renderer.shadowCastingMode=ShadowCastingMode.On;renderer.receiveShadows=true;if(VillageBuildings==0&&VillageBounds.size==Vector3.zero)VillageBounds=renderer.bounds;else{var bounds=VillageBounds;bounds.Encapsulate(renderer.bounds);VillageBounds=bounds;}}
   // Destroy only takes effect at the end of the frame. Deactivating first keeps the source pieces
   // from rendering alongside the merged copy in the meantime.
   foreach(var piece in house.pieces){piece.SetActive(false);Destroy(piece);}VillageBuildings++;return true;}
- struct House{public WorldBuilder dd;public GameObject house;public List<GameObject>pieces;}
+ struct House{public WorldBuilder builder;public GameObject root;public List<GameObject>pieces;}
  /// <summary>
  /// The prefab's own local offset and rotation are turned by the yaw before the placement offset is
  /// added. This keeps pivots that are not centred in the right spot.
  /// </summary>
- void Spawn(string name,Vector3 p,float yaw,ref House a){var m=Object.Instantiate(village.Find(name),a.house.transform);m.name=name;var r=Quaternion.Euler(0,yaw,0);m.transform.localPosition=p+r*m.transform.localPosition;m.transform.localRotation=r*m.transform.localRotation;a.pieces.Add(m);VillageModules++;}
+ void Spawn(string name,Vector3 p,float yaw,ref House house){var piece=Object.Instantiate(village.Find(name),house.root.transform);piece.name=name;var r=Quaternion.Euler(0,yaw,0);piece.transform.localPosition=p+r*piece.transform.localPosition;piece.transform.localRotation=r*piece.transform.localRotation;house.pieces.Add(piece);VillageModules++;}
  /// <summary>
  /// A fixed seed makes every layout the same each run. Adding, removing or reordering any Random
  /// call after this line shifts every later random placement.
@@ -133,7 +133,7 @@ public class WorldBuilder : MonoBehaviour {
   Backdrop.transform.SetParent(cam.transform,false);Backdrop.transform.localPosition=new Vector3(0,0,46);Backdrop.transform.localScale=new Vector3(17.6f*1024/576,17.6f,1);Backdrop.SetActive(false);
   #region Street
   Block("Street foundation",new Vector3(70,-.42f,0),new Vector3(162,.8f,15.6f),dark);
-  // A raked paving course and moss joints keep the existing long bazaar but make the eye land somewhere worn instead of on a flat asphalt strip.
+  // A raked paving course with moss joints runs the length of the street.
   for(float px=-8;px<151;px+=2)for(int pz=-6;pz<=6;pz+=2){var stoneTone=(px+pz)%6==0?stone:paving;Block("Hand laid paving",new Vector3(px+((pz%4!=0)?.35f:0),-.04f,pz),new Vector3(1.94f,.12f,1.93f),stoneTone);if(Random.value<.04f)Block("Moss seam",new Vector3(px,.024f,pz),new Vector3(.8f,.012f,.04f),moss);}
   for(int x=-8;x<150;x+=4){Block("Curb",new Vector3(x,0,7.5f),new Vector3(3.92f,.35f,.45f),trim);Block("Curb",new Vector3(x,0,-7.5f),new Vector3(3.92f,.35f,.45f),trim);}
   // The int overload of Random.Range gives whole heights from 9 to 17. Amber panes are spaced 3
@@ -183,7 +183,7 @@ public class WorldBuilder : MonoBehaviour {
  }
  #region Graveyard
  // Prop sets for street obstacles: tall pieces and low filler.
- readonly string[] street={"bench","bench-damaged","coffin","coffin-old","column-large"};
+ readonly string[] tallProps={"bench","bench-damaged","coffin","coffin-old","column-large"};
  readonly string[] filler={"rocks","rocks-tall","urn-square","grave-border","debris"};
  GameObject Prop(string name,Vector3 p,float yaw,float scale=1,float lean=0){
   // A single atlas material is created on first use and shared by all props, replacing their
@@ -202,7 +202,7 @@ public class WorldBuilder : MonoBehaviour {
    // The side alternates on each placement, and the offset 2.6..4.6 keeps obstacles off the centre
    // line.
    side=-side;float z=side*Random.Range(2.6f,4.6f);bool tall=Random.value<.55f;
-   string n=tall?street[Random.Range(0,street.Length)]:filler[Random.Range(0,filler.Length)];
+   string n=tall?tallProps[Random.Range(0,tallProps.Length)]:filler[Random.Range(0,filler.Length)];
    float scale=tall?Random.Range(1,1.3f):Random.Range(.9f,1.25f);
    // Benches and coffins stay roughly aligned with the street, within ±18 degrees of 0 or 180.
    // Other props spin freely.
@@ -284,25 +284,25 @@ public class WorldBuilder : MonoBehaviour {
   if(!Game.OpeningView)EndOpening();
   // The anchor leads the hero by 3 in x, is clamped to 5..136, and follows only 38% of the hero's
   // z, within ±2.5. The boss fight pulls it about halfway toward the cathedral.
-  Vector3 a=new(Mathf.Clamp(player.x+3,5,136),1.1f,Mathf.Clamp(player.z*.38f,-2.5f,2.5f));if(boss)a=Vector3.Lerp(a,new Vector3(133,1.4f,0),.48f);
+  Vector3 anchor=new(Mathf.Clamp(player.x+3,5,136),1.1f,Mathf.Clamp(player.z*.38f,-2.5f,2.5f));if(boss)anchor=Vector3.Lerp(anchor,new Vector3(133,1.4f,0),.48f);
   // Position and rotation ease exponentially. The orthographic size uses a linear dt*2 step toward
   // 7.4 for the title, 8 for the boss and 6.8 otherwise.
-  var b=boss?new Vector3(-1,15,-20):new Vector3(0,11,-17);Camera.transform.position=Vector3.Lerp(Camera.transform.position,a+b,1-Mathf.Exp(-dt*3.3f));Camera.transform.rotation=Quaternion.Slerp(Camera.transform.rotation,Quaternion.LookRotation(a-Camera.transform.position),1-Mathf.Exp(-dt*4));Camera.orthographicSize=Mathf.Lerp(Camera.orthographicSize,title?7.4f:boss?8:6.8f,dt*2);
+  var offset=boss?new Vector3(-1,15,-20):new Vector3(0,11,-17);Camera.transform.position=Vector3.Lerp(Camera.transform.position,anchor+offset,1-Mathf.Exp(-dt*3.3f));Camera.transform.rotation=Quaternion.Slerp(Camera.transform.rotation,Quaternion.LookRotation(anchor-Camera.transform.position),1-Mathf.Exp(-dt*4));Camera.orthographicSize=Mathf.Lerp(Camera.orthographicSize,title?7.4f:boss?8:6.8f,dt*2);
   if(Gate)Gate.position=Vector3.Lerp(Gate.position,new Vector3(77,GateOpen?6:0,0),dt*2);
   // Only lights within 22 units of the hero's x stay on. Perlin flicker scales their power between
   // .74 and 1.20 times the base.
   for(int i=0;i<lamps.Count;i++){bool near=Mathf.Abs(lampPoints[i].x-player.x)<22;lamps[i].enabled=near;if(near)lamps[i].intensity=lampPower[i]*(.74f+Mathf.PerlinNoise(i*7.31f,Time.unscaledTime*1.9f)*.46f);} }
  // Opening shot: glide into the hero's eye view, then lift and pull out to the chase view while blending the perspective projection into the orthographic one.
- public void OpeningCamera(Player hero,float time){if(time<3.3f){float glide=Mathf.SmoothStep(0,1,Mathf.Clamp01((time-2.65f)/.65f));Vector3 orbitA=new Vector3(5.8f,3.7f,-5.3f),orbitB=hero.EyePosition+Vector3.right*.12f;Camera.transform.SetPositionAndRotation(Vector3.Lerp(orbitA,orbitB,glide),Quaternion.Slerp(Quaternion.LookRotation(new Vector3(-.9f,1.45f,4.6f)-orbitA),Quaternion.LookRotation(new Vector3(1,-.035f,0)),glide));Camera.ResetProjectionMatrix();Camera.orthographic=false;Camera.nearClipPlane=.12f;Camera.fieldOfView=Mathf.Lerp(58,66,glide);Camera.cullingMask=Vector3.Distance(Camera.transform.position,orbitB)<.85f?-1&~(1<<FigureLayer):-1;return;}
+ public void OpeningCamera(Player hero,float time){if(time<Game.BusArrivalDuration){float glide=Mathf.SmoothStep(0,1,Mathf.Clamp01((time-2.65f)/.65f));Vector3 orbitA=new Vector3(5.8f,3.7f,-5.3f),orbitB=hero.EyePosition+Vector3.right*.12f;Camera.transform.SetPositionAndRotation(Vector3.Lerp(orbitA,orbitB,glide),Quaternion.Slerp(Quaternion.LookRotation(new Vector3(-.9f,1.45f,4.6f)-orbitA),Quaternion.LookRotation(new Vector3(1,-.035f,0)),glide));Camera.ResetProjectionMatrix();Camera.orthographic=false;Camera.nearClipPlane=.12f;Camera.fieldOfView=Mathf.Lerp(58,66,glide);Camera.cullingMask=Vector3.Distance(Camera.transform.position,orbitB)<.85f?-1&~(1<<FigureLayer):-1;return;}
   // Time restarts at 0 after the glide. The chase anchor and offset repeat the values Tick uses,
   // so the opening ends exactly where gameplay framing begins.
-  time-=3.3f;Vector3 hidden=hero.EyePosition+Vector3.right*.12f,low=hero.Position+new Vector3(-4.8f,3.2f,-1.15f),hero2=hero.Position+new Vector3(1.6f,1.5f,0);Vector3 anchor=new(Mathf.Clamp(hero.Position.x+3,5,136),1.1f,Mathf.Clamp(hero.Position.z*.38f,-2.5f,2.5f)),chase=anchor+new Vector3(0,11,-17);Quaternion wide=Quaternion.LookRotation(new Vector3(1,-.035f,0)),close=Quaternion.LookRotation(hero2-low),follow=Quaternion.LookRotation(anchor-chase);
+  time-=Game.BusArrivalDuration;Vector3 hidden=hero.EyePosition+Vector3.right*.12f,low=hero.Position+new Vector3(-4.8f,3.2f,-1.15f),focus=hero.Position+new Vector3(1.6f,1.5f,0);Vector3 anchor=new(Mathf.Clamp(hero.Position.x+3,5,136),1.1f,Mathf.Clamp(hero.Position.z*.38f,-2.5f,2.5f)),chase=anchor+new Vector3(0,11,-17);Quaternion wide=Quaternion.LookRotation(new Vector3(1,-.035f,0)),close=Quaternion.LookRotation(focus-low),follow=Quaternion.LookRotation(anchor-chase);
   // The lift runs over 0.8..2.7 seconds and the pull over 3.35..6.0, each smoothstepped and
   // nested.
   float lift=Mathf.SmoothStep(0,1,Mathf.Clamp01((time-.8f)/1.9f)),pull=Mathf.SmoothStep(0,1,Mathf.Clamp01((time-3.35f)/2.65f));Vector3 p=Vector3.Lerp(Vector3.Lerp(hidden,low,lift),chase,pull);Quaternion r=Quaternion.Slerp(Quaternion.Slerp(wide,close,lift),follow,pull);Camera.transform.SetPositionAndRotation(p,r);
   // The fit angle frames a half-height of 6.8 at the current distance. At distance 20 that is
   // about 37.6 degrees. The size is preset to 6.8 for when orthographic mode returns.
-  Camera.nearClipPlane=.12f;Camera.orthographic=false;Camera.orthographicSize=6.8f;float distance=Vector3.Distance(p,Vector3.Lerp(hero2,anchor,pull));float fit=2*Mathf.Atan(6.8f/Mathf.Max(1,distance))*Mathf.Rad2Deg;Camera.fieldOfView=Mathf.Lerp(Mathf.Lerp(66,55,lift),fit,pull);
+  Camera.nearClipPlane=.12f;Camera.orthographic=false;Camera.orthographicSize=6.8f;float distance=Vector3.Distance(p,Vector3.Lerp(focus,anchor,pull));float fit=2*Mathf.Atan(6.8f/Mathf.Max(1,distance))*Mathf.Rad2Deg;Camera.fieldOfView=Mathf.Lerp(Mathf.Lerp(66,55,lift),fit,pull);
   // Over 4.45..6.0 seconds each perspective matrix entry, divided by the distance (at least 1), is
   // blended toward the orthographic matrix. This yields a projection that is neither purely
   // perspective nor purely orthographic.
