@@ -113,8 +113,8 @@ namespace Jalrotec
                 transform.localScale = new Vector3(1 + wob, 1 - wob, 1 + wob);
             }
             else if (transform.localScale != Vector3.one) transform.localScale = Vector3.one;
-            var toward2 = Game.Hero.Position - Position;
-            float dist = toward2.magnitude;
+            var toHero = Game.Hero.Position - Position;
+            float dist = toHero.magnitude;
             // Non-boss enemies drop their attack and stand still while the hero is in a sanctuary.
             if (Game.InSanctuary(Game.Hero.Position) && !Boss) { WalkAmount = 0f; CancelAttack(); return; }
             if (Mini)
@@ -149,7 +149,7 @@ namespace Jalrotec
             }
             if (Windup > 0)
             {
-                Windup -= dt; Face(toward2, dt * 5f); WalkAmount = 0f;
+                Windup -= dt; Face(toHero, dt * 5f); WalkAmount = 0f;
                 // the attack poses as the matching stance
                 if (Stance == Stance.Hard) { SetBone("Body", 18, 0, 0); SetBone("ArmL", -125, 0, -32); SetBone("ArmR", -125, 0, 32); SetBone("ForearmL", -35, 0, -14); SetBone("ForearmR", -35, 0, 14); }
                 else if (Stance == Stance.Soft) { SetBone("ArmL", -35, 0, -65); SetBone("ArmR", -35, 0, 65); SetBone("ForearmL", -70, 0, 0); SetBone("ForearmR", -70, 0, 0); }
@@ -161,7 +161,7 @@ namespace Jalrotec
             if (Recover > 0) { WalkAmount = 0; return; }
             // Non-boss enemies beyond 13 units stay idle.
             if (dist > 13 && !Boss) { WalkAmount = 0; return; }
-            Face(toward2, dt * 7f);
+            Face(toHero, dt * 7f);
             if (Boss && Cooldown <= 0)
             {
                 // The boss waits for a shared token just like the others. Without one it keeps its
@@ -171,7 +171,7 @@ namespace Jalrotec
                 // first action is the summon.
                 Pattern = (Pattern + 1) % 3;
                 if (Pattern == 1) { Stance = Stance.Soft; ActionName = "시체 소환"; Windup = 3f; Vulnerable = 3.4f; }
-                else if (Pattern == 2) { Stance = Stance.Hard; ActionName = "부패 브레스"; Windup = 1f; attackPoint = Position + toward2.normalized * 3f; ShowWarning(3.6f); }
+                else if (Pattern == 2) { Stance = Stance.Hard; ActionName = "부패 브레스"; Windup = 1f; attackPoint = Position + toHero.normalized * 3f; ShowWarning(3.6f); }
                 else { Stance = Stance.Hard; ActionName = "박치기 돌진"; Windup = .9f; attackPoint = Game.Hero.Position; ShowWarning(1.8f); }
                 return;
             }
@@ -191,10 +191,10 @@ namespace Jalrotec
             }
             float speed = Mini ? 3.5f : Kind == EnemyKind.Ghoul ? 2.5f : 1.7f;
             if (Kind == EnemyKind.Ghoul && HP < MaxHP * .2f) speed *= 1.5f;
-            var dir = toward2.normalized;
+            var dir = toHero.normalized;
             // When too close, or when every attack token is taken, the enemy circles at 40% speed
             // instead of closing in. Id parity picks the direction so crowds spread both ways.
-            if (dist < 2.1f || Game.ActiveTokens >= Game.Rules.AttackTokens) dir = new Vector3(-toward2.z, 0, toward2.x).normalized * (Id % 2 == 0 ? 1 : -1) * .4f;
+            if (dist < 2.1f || Game.ActiveTokens >= Game.Rules.AttackTokens) dir = new Vector3(-toHero.z, 0, toHero.x).normalized * (Id % 2 == 0 ? 1 : -1) * .4f;
             Vector3 push = Vector3.zero;
             foreach (var other in Game.Enemies)
             {

@@ -108,10 +108,10 @@ namespace Jalrotec
                 {
                     aura.obj.SetActive(true);
                     aura.active = true;
-                    ParticleSystem root0 = aura.obj.GetComponent<ParticleSystem>();
+                    ParticleSystem prewarm = aura.obj.GetComponent<ParticleSystem>();
                     // Prewarm briefly so the aura is visible immediately.
-                    root0.Simulate(0.35f, true, true, false);
-                    root0.Pause(true);
+                    prewarm.Simulate(0.35f, true, true, false);
+                    prewarm.Pause(true);
                 }
                 ParticleSystem root = aura.obj.GetComponent<ParticleSystem>();
                 // Runs after the prewarm too, so the first visible frame also includes this
@@ -122,7 +122,7 @@ namespace Jalrotec
         }
 
         // Turns an imported particle system into a small looping aura around the model.
-        private static void ConfigureReadableAura(ParticleSystem p, int kind)
+        private static void ConfigureReadableAura(ParticleSystem p, int slot)
         {
             ParticleSystemRenderer renderer = p.GetComponent<ParticleSystemRenderer>();
             ParticleSystem.SubEmittersModule subEmitters = p.subEmitters;
@@ -139,15 +139,15 @@ namespace Jalrotec
             main.loop = true;
             main.simulationSpeed = 1f;
             main.startDelay = 0f;
-            main.startLifetime = kind == 1 ? .7f : 1.1f;
+            main.startLifetime = slot == 1 ? .7f : 1.1f;
             main.startSpeed = 0f;
-            main.startSize = kind == 4 ? .34f : kind == 1 ? .26f : kind == 0 ? .65f : .25f;
+            main.startSize = slot == 4 ? .34f : slot == 1 ? .26f : slot == 0 ? .65f : .25f;
             // Overrides the 64 cap set before this call for usable systems.
             main.maxParticles = 32;
-            if (kind == 2) main.startColor = new Color(1f, .85f, .35f, .9f);
-            else if (kind == 4) main.startColor = new Color(.4f, .85f, 1f, .95f);
-            else if (kind == 1) main.startColor = Color.white;
-            else if (kind == 0) main.startColor = new Color(.5f, 1f, .15f, .4f);
+            if (slot == 2) main.startColor = new Color(1f, .85f, .35f, .9f);
+            else if (slot == 4) main.startColor = new Color(.4f, .85f, 1f, .95f);
+            else if (slot == 1) main.startColor = Color.white;
+            else if (slot == 0) main.startColor = new Color(.5f, 1f, .15f, .4f);
             else main.startColor = new Color(.35f, 1, .6f, .8f);
             ParticleSystem.ColorOverLifetimeModule color = p.colorOverLifetime;
             color.enabled = false;
@@ -158,24 +158,24 @@ namespace Jalrotec
             velocity.space = ParticleSystemSimulationSpace.Local;
             velocity.x = 0f;
             // Stun and counter stay level; the other auras rise gently.
-            velocity.y = kind == 1 || kind == 4 ? 0f : .6f;
+            velocity.y = slot == 1 || slot == 4 ? 0f : .6f;
             velocity.z = 0f;
             // Stun and counter particles circle the vertical axis, counter faster, instead of
             // rising.
-            velocity.orbitalY = kind == 1 ? 3f : kind == 4 ? 5f : 0f;
+            velocity.orbitalY = slot == 1 ? 3f : slot == 4 ? 5f : 0f;
             ParticleSystem.ShapeModule shape = p.shape;
             shape.enabled = true;
             shape.shapeType = ParticleSystemShapeType.Circle;
-            shape.radius = kind == 1 ? .55f : .75f;
+            shape.radius = slot == 1 ? .55f : .75f;
             // Rotating the circle by 90 degrees lays it flat around the player's feet.
             shape.rotation = new Vector3(90f, 0f, 0f);
             shape.position = Vector3.zero;
             p.transform.localScale = Vector3.one;
             // Stun at 2.2 sits above the head, counter at 1.1 around the body, others near the
             // ground.
-            p.transform.localPosition = new Vector3(0f, kind == 4 ? 1.1f : kind == 1 ? 2.2f : .15f, 0f);
+            p.transform.localPosition = new Vector3(0f, slot == 4 ? 1.1f : slot == 1 ? 2.2f : .15f, 0f);
             p.transform.localRotation = Quaternion.identity;
-            emission.rateOverTime = kind == 1 ? 10 : 12;
+            emission.rateOverTime = slot == 1 ? 10 : 12;
             // An empty array removes imported bursts so only the steady rate emits.
             emission.SetBursts(new ParticleSystem.Burst[0]);
             renderer.renderMode = ParticleSystemRenderMode.Billboard;
