@@ -109,7 +109,7 @@ public class Playtest : MonoBehaviour
         }
         // These three checks run in every mode except the vfx and narration modes. Each leaves the
         // game on the title screen for the next check.
-        yield return CheckHeavyRevisions();
+        yield return CheckHeavyAttacks();
         yield return CheckTimedBuffIndicators();
         yield return CheckVillageBackground();
         if(Array.Exists(args,flag=>flag=="--revision-test"))
@@ -137,7 +137,7 @@ public class Playtest : MonoBehaviour
         yield return CheckSeaVisibleExtension();
         yield return CheckImportedEffects();
         yield return CheckPoisonAttacks();
-        yield return CheckPriorityFixes();
+        yield return CheckIaiCounterWeavingAndRecoil();
         yield return CheckDashAttacks();
         yield return CheckAerialKick();
         yield return CheckHeadAcrossFighters();
@@ -149,10 +149,10 @@ public class Playtest : MonoBehaviour
         yield return CheckKneeAndAnkle();
         yield return CheckStreetObstacles();
         yield return CheckBoughtSkeleton();
-        yield return CheckDemoReview();
+        yield return CheckGuardAmbushSupportAndSkills();
 
-        // Begin difficulty rules, checked right after CheckDemoReview has restored the saved
-        // difficulty.
+        // Begin difficulty rules, checked right after CheckGuardAmbushSupportAndSkills has
+        // restored the saved difficulty.
         Check(g.Rules.KillThreshold==14,"Begin: fourteen kills trigger the gargoyles");
         // A 1.3 silver multiplier on Begin: 10 gives 13 and 60 gives 78.
         Check(g.Rules.Silver(10)==13&&g.Rules.Silver(60)==78,"Begin silver multiplier");
@@ -472,8 +472,7 @@ public class Playtest : MonoBehaviour
         Check(g.Kills>=26&&g.GateOpened&&g.Save.cleared,"Victory records the complete stage ("+g.Kills+"킬)");
         Check(ambushed,"막다른 구간에서 담을 넘어 들어오는 적이 나온다");
         Check(g.Enemies.FindAll(e=>e.Mini&&e.Dead).Count==2,"Both gargoyles defeated");
-        // Non-short-circuit & is equivalent here, since all three operands are plain bools.
-        Check(street&gargoyles&boss,"Every combat phase reached and captured");
+        Check(street&&gargoyles&&boss,"Every combat phase reached and captured");
         Check(blocked,"세 구간 중 최소 한 번은 길이 막혀 싸워야 했다");
         yield return Capture("06-victory");
         yield return new WaitForSecondsRealtime(0.5f);
@@ -509,7 +508,7 @@ public class Playtest : MonoBehaviour
     /// </summary>
     float gripPeak;
 
-    IEnumerator CheckHeavyRevisions()
+    IEnumerator CheckHeavyAttacks()
     {
         // Each check snapshots the save and restores it at the end, so tests do not leak money or
         // skill levels into one another.
@@ -581,22 +580,22 @@ public class Playtest : MonoBehaviour
             Check(player.Sword.Active,"A fresh press after recovery can use heavy again "+fighter);
         }
 
-        Player sword=PrepareFighter(0);
+        Player dohun=PrepareFighter(0);
         yield return null;
         // Targets in front and at about 60 degrees to either side must be hit. The one 1.5 units
         // behind must not.
-        Enemy front=Dummy(0,sword.Position+new Vector3(2f,0f,0f));
-        Enemy left=Dummy(1,sword.Position+new Vector3(1.5f,0f,2.6f));
-        Enemy right=Dummy(2,sword.Position+new Vector3(1.5f,0f,-2.6f));
-        Enemy rear=Dummy(3,sword.Position+new Vector3(-1.5f,0f,0f));
-        sword.Target=front;
-        sword.Tick(new InputFrame{Heavy=true},0.005f);
-        TickPlayer(sword,sword.Sword.ImpactTime+0.005f);
+        Enemy front=Dummy(0,dohun.Position+new Vector3(2f,0f,0f));
+        Enemy left=Dummy(1,dohun.Position+new Vector3(1.5f,0f,2.6f));
+        Enemy right=Dummy(2,dohun.Position+new Vector3(1.5f,0f,-2.6f));
+        Enemy rear=Dummy(3,dohun.Position+new Vector3(-1.5f,0f,0f));
+        dohun.Target=front;
+        dohun.Tick(new InputFrame{Heavy=true},0.005f);
+        TickPlayer(dohun,dohun.Sword.ImpactTime+0.005f);
         Check(front.HP<1000f&&left.HP<1000f&&right.HP<1000f&&rear.HP==1000f,
             "Horizontal heavy hits multiple enemies across the wide front and excludes the rear");
         // PrepareFighter unlocks skills, yet the heavy must not touch the Iai charge or the skill
         // cooldown.
-        Check(!sword.IaiCharging&&sword.SkillCooldown==0f,"Horizontal heavy requires no unlocked skill or Iai charge");
+        Check(!dohun.IaiCharging&&dohun.SkillCooldown==0f,"Horizontal heavy requires no unlocked skill or Iai charge");
 
         Player boxer=PrepareFighter(2);
         yield return null;
@@ -738,7 +737,7 @@ public class Playtest : MonoBehaviour
         int selected=g.Selected;
         Check(g.World.UsingImportedBus,"Arrival uses the imported Quaternius CC0 bus");
         // Both narration lines must end before 9.7 seconds of opening time.
-        Check(g.Sound.NarrationReady&&g.Sound.NarrationEnd<9.7f,"Both Korean narration clips load and finish within the opening");
+        Check(g.Sound.NarrationReady&&g.Sound.NarrationEnd<Game.OpeningDuration,"Both Korean narration clips load and finish within the opening");
         for(int fighter=0;fighter<3;fighter++)
         {
             g.ReturnTitle();
@@ -780,9 +779,8 @@ public class Playtest : MonoBehaviour
             }
             Check(!g.World.Camera.orthographic&&Vector3.Distance(g.World.Camera.transform.position,g.Hero.EyePosition)<0.3f,
                 "First-person camera begins at fighter eye level "+fighter);
-            // 256 is the bit for layer 8. Clearing it hides the hero's head from the first-person
-            // eye camera.
-            Check((g.World.Camera.cullingMask&256)==0,"First-person camera hides its own head "+fighter);
+            // Clearing the bit of layer 8 hides the hero's head from the first-person eye camera.
+            Check((g.World.Camera.cullingMask&(1<<WorldBuilder.FigureLayer))==0,"First-person camera hides its own head "+fighter);
             yield return Capture("opening-"+fighter+"-01-first-person");
             g.PauseGame();
             float paused=g.OpeningTime;
@@ -894,7 +892,7 @@ public class Playtest : MonoBehaviour
             behind.transform.position=player.Position-Vector3.right*0.15f;
             float before=target.HP;
             TickPlayer(player,0.075f);
-            Quaternion wind=sword.StrikeArmRotation;
+            Quaternion windupPose=sword.StrikeArmRotation;
             TickPlayer(player,sword.ImpactTime-sword.Elapsed-0.002f);
             Check(target.HP==before,"Sword step "+step+" cannot damage during windup");
             TickPlayer(player,0.004f);
@@ -910,7 +908,7 @@ public class Playtest : MonoBehaviour
                 Check(Mathf.Abs(before-target.HP-player.Spec.Damage*0.85f)<0.002f&&!sword.CanChain,
                     "Combo finisher uses heavy sweep damage and cannot chain");
             }
-            Check(Quaternion.Angle(wind,sword.StrikeArmRotation)>2f,
+            Check(Quaternion.Angle(windupPose,sword.StrikeArmRotation)>2f,
                 "Imported sword pose moves in player step "+step);
             float struckHP=target.HP; float elapsed=sword.Elapsed; Quaternion pausedPose=sword.StrikeArmRotation;
             yield return Capture("sword-0"+step,true);
@@ -1085,13 +1083,13 @@ public class Playtest : MonoBehaviour
         // Samples at the midpoint of the swing, where the lift should be at its highest.
         TickPlayer(sea,sea.Sword.Windup+sea.Sword.Swing*0.5f);
         Check(sea.ModelLift>0.15f,"Taekwondo dash attack leaves the ground");
-        Player box=PrepareFighter(2);
+        Player boxer=PrepareFighter(2);
         yield return null;
-        Dummy(0,box.Position+Vector3.right*1.4f);
-        box.Tick(new InputFrame{Dash=true,Move=Vector3.right},0.005f);
-        box.Tick(new InputFrame{Light=true},0.005f);
-        TickPlayer(box,box.Sword.Windup+box.Sword.Swing*0.5f);
-        Check(box.ModelLift<0.02f,"Boxing dash attack stays on the ground");
+        Dummy(0,boxer.Position+Vector3.right*1.4f);
+        boxer.Tick(new InputFrame{Dash=true,Move=Vector3.right},0.005f);
+        boxer.Tick(new InputFrame{Light=true},0.005f);
+        TickPlayer(boxer,boxer.Sword.Windup+boxer.Sword.Swing*0.5f);
+        Check(boxer.ModelLift<0.02f,"Boxing dash attack stays on the ground");
         g.Save=saved; g.ReturnTitle();
     }
 
@@ -1231,7 +1229,7 @@ public class Playtest : MonoBehaviour
         // No damage in the first 0.08 seconds of the aerial kick.
         Check(dummy.HP==1000f,"Air combo chambers before its first contact");
         yield return Capture("aerial-takeoff",true);
-        float peak=0f; int landed=0; float previous=1000f; int shot=0;
+        float peak=0f; int landed=0; float previous=1000f;
         for(float t=0f;t<1.7f;t+=0.004f)
         {
             TickPlayer(p,0.004f,dummy);
@@ -1252,8 +1250,7 @@ public class Playtest : MonoBehaviour
                 float height=foot.position.y-p.Position.y;
                 // The foot must be between 1.2 and 2.3 above the hero at contact.
                 Check(height>1.2f&&height<2.3f,"Air kick reaches the target height "+landed+" ("+height.ToString("F2")+")");
-                shot++;
-                yield return Capture("aerial-0"+shot,true);
+                yield return Capture("aerial-0"+landed,true);
             }
         }
         Check(peak>0.8f,"삼단 공중차기 actually leaves the ground");
@@ -1308,11 +1305,11 @@ public class Playtest : MonoBehaviour
         Dummy(0,dohun.Position+Vector3.right*1.4f);
         dohun.Skill(2);
         Check(!dohun.Airborne,"검도 2번 기술은 공중기가 아니다");
-        Player box=PrepareFighter(2);
+        Player boxer=PrepareFighter(2);
         yield return null;
-        Dummy(0,box.Position+Vector3.right*1.4f);
-        box.Skill(2);
-        Check(!box.Airborne,"복싱 2번 기술은 공중기가 아니다");
+        Dummy(0,boxer.Position+Vector3.right*1.4f);
+        boxer.Skill(2);
+        Check(!boxer.Airborne,"복싱 2번 기술은 공중기가 아니다");
         g.Save=saved; g.ReturnTitle();
     }
 
@@ -1431,8 +1428,7 @@ public class Playtest : MonoBehaviour
     // Korean names, the arrows, the stance marks and the status signs.
     void CheckBundledFont()
     {
-        GameHUD hud=g.GetComponent<GameHUD>();
-        Check(hud.FontIsBundled,"UI 폰트를 OS가 아니라 게임이 들고 있다");
+        Check(g.GetComponent<GameHUD>().FontIsBundled,"UI 폰트를 OS가 아니라 게임이 들고 있다");
         Font font=Resources.Load<Font>("Fonts/Jalrotec");
         // The font must be dynamic so glyphs are generated for each size.
         Check(font&&font.dynamic,"번들 폰트는 크기별로 그려지는 동적 폰트다");
@@ -1497,11 +1493,11 @@ public class Playtest : MonoBehaviour
         for(float t=0;t<1.4f;t+=0.01f)
             player.Tick(new InputFrame{Move=Vector3.right},0.01f);
         // Distance is measured on the ground plane, from the hero to the obstacle centre.
-        float walked=Vector3.Distance(new Vector3(player.Position.x,0,player.Position.z),centre);
+        float distance=Vector3.Distance(new Vector3(player.Position.x,0,player.Position.z),centre);
         // After walking right for 1.4 seconds, the hero must still be at least 90 percent of the
         // radius away from the centre.
-        Check(walked>obstacle.z*0.9f,"걸어서는 장애물을 통과하지 못한다 ("+
-            walked.ToString("0.00")+" ≥ 반지름 "+obstacle.z.ToString("0.00")+")");
+        Check(distance>obstacle.z*0.9f,"걸어서는 장애물을 통과하지 못한다 ("+
+            distance.ToString("0.00")+" ≥ 반지름 "+obstacle.z.ToString("0.00")+")");
 
         player.transform.position=centre+new Vector3(-2.6f,0,0);
         player.Face(Vector3.right,1f);
@@ -1513,8 +1509,7 @@ public class Playtest : MonoBehaviour
             player.Tick(new InputFrame{Move=Vector3.right},0.005f);
             lift=Mathf.Max(lift,player.ModelLift);
         }
-        float passedAt=player.Position.x-centre.x;
-        Check(passedAt>0f,"대시로는 장애물을 넘어간다");
+        Check(player.Position.x-centre.x>0f,"대시로는 장애물을 넘어간다");
         Check(lift>0.15f,"넘을 때 몸이 실제로 떠오른다 ("+lift.ToString("0.00")+")");
 
         g.Save=saved; g.ReturnTitle();
@@ -1576,7 +1571,7 @@ public class Playtest : MonoBehaviour
         g.Save=saved; g.ReturnTitle();
     }
 
-    IEnumerator CheckDemoReview()
+    IEnumerator CheckGuardAmbushSupportAndSkills()
     {
         SaveData saved=g.Save.Copy();
         foreach(EnemyKind kind in new[]{EnemyKind.Gargoyle,EnemyKind.ZombieLord})
@@ -1691,8 +1686,8 @@ public class Playtest : MonoBehaviour
 
         // The generic buff is distinct from the motion skills.
         {
-            Player sword=PrepareFighter(0);yield return null;sword.Skill(3);
-            Check(sword.Buff>0&&!sword.Gliding&&sword.ChargeReady==0,
+            Player dohun=PrepareFighter(0);yield return null;dohun.Skill(3);
+            Check(dohun.Buff>0&&!dohun.Gliding&&dohun.ChargeReady==0,
                 "Sword skill three increases reach and power");
         }
         {
@@ -1713,25 +1708,25 @@ public class Playtest : MonoBehaviour
         }
         {
             Player boxer=PrepareFighter(2);yield return null;
-            Enemy hp=Dummy(0,boxer.Position+Vector3.right*1.8f);
+            Enemy dummy=Dummy(0,boxer.Position+Vector3.right*1.8f);
             boxer.Skill(3);
             boxer.Tick(new InputFrame{Heavy=true,HeavyHeld=true},0.005f);
             // Heavy is held for 0.9 seconds. No damage may land until release.
             for(int i=0;i<90;i++) boxer.Tick(new InputFrame{HeavyHeld=true},0.01f); // 0.9s
-            Check(boxer.Charging&&hp.HP==1000&&boxer.Buff==0,
+            Check(boxer.Charging&&dummy.HP==1000&&boxer.Buff==0,
                 "Charge waits for heavy release and is not a generic buff");
-            boxer.Tick(new InputFrame(),0.005f);TickPlayer(boxer,boxer.Sword.ImpactTime+0.01f,hp);
-            Check(1000-hp.HP>boxer.Spec.Damage*3,"Held charge deals a stronger single punch on release");
+            boxer.Tick(new InputFrame(),0.005f);TickPlayer(boxer,boxer.Sword.ImpactTime+0.01f,dummy);
+            Check(1000-dummy.HP>boxer.Spec.Damage*3,"Held charge deals a stronger single punch on release");
         }
         {
             Player boxer=PrepareFighter(2);yield return null;
-            Enemy hp=Dummy(0,boxer.Position+Vector3.right*1.8f);
+            Enemy dummy=Dummy(0,boxer.Position+Vector3.right*1.8f);
             boxer.Skill(3);
             boxer.Tick(new InputFrame{Heavy=true,HeavyHeld=true},0.005f);
             // A dodge while the charge is held must cancel it with no delayed punch.
             boxer.Tick(new InputFrame{Dash=true,Move=Vector3.back},0.01f);
             TickPlayer(boxer,1f);
-            Check(!boxer.Charging&&hp.HP==1000,"Dodge cancels charge without delayed damage");
+            Check(!boxer.Charging&&dummy.HP==1000,"Dodge cancels charge without delayed damage");
         }
 
         // Three distinct practical ultimates.
@@ -1764,7 +1759,7 @@ public class Playtest : MonoBehaviour
         typeof(Game).GetMethod("UpdateProgress",BindingFlags.NonPublic|BindingFlags.Instance).Invoke(g,null);
     }
 
-    IEnumerator CheckPriorityFixes()
+    IEnumerator CheckIaiCounterWeavingAndRecoil()
     {
         SaveData saved=g.Save.Copy();
         Player p=PrepareFighter(0);
@@ -1972,7 +1967,7 @@ public class Playtest : MonoBehaviour
         try
         {
             // Only layer 8 is rendered on black, so the brightness comes from the hero alone.
-            camera.cullingMask=256;
+            camera.cullingMask=1<<WorldBuilder.FigureLayer;
             camera.clearFlags=CameraClearFlags.SolidColor;
             camera.backgroundColor=Color.black;
             camera.transform.position=g.Hero.Position+new Vector3(4f,3f,-7f);
