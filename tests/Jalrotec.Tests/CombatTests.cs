@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Jalrotec.Tests
 {
-    /// <summary>Jobs 6-9: combat, enemies, stage and shop, with the run paused and ticked by the test as Playtest does, and the rules they rest on.</summary>
+    /// <summary>Combat, enemies, stage and shop, with the run paused and ticked by the test as Playtest does, and the rules they rest on.</summary>
     public class CombatTests
     {
         /// <summary>A run on the given night with skills at level 4, paused; hero at x 10 facing right; enemies parked at x 60+ unless park is false.</summary>

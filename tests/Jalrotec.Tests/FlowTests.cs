@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Jalrotec.Tests
 {
-    /// <summary>Jobs 4, 5, 10, 11, 12 and 14: prologue, opening, pause, death, victory and the HUD, through the keyboard.</summary>
+    /// <summary>Prologue, opening, pause, death, victory and the HUD, through the keyboard.</summary>
     public class FlowTests
     {
         static Game StartRun(string saved = null)

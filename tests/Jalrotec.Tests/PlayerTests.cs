@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Jalrotec.Tests
 {
-    /// <summary>Jobs 15-18: sound, screen grade, and the smoke test and demo recording run through the player program.</summary>
+    /// <summary>Sound, screen grade, and the smoke test and demo recording run through the player program.</summary>
     public class PlayerTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Jalrotec.Tests
 {
-    /// <summary>Jobs 1-3 and 13: the start, the title menu, the archive and the save, through the keyboard.</summary>
+    /// <summary>The start, the title menu, the archive and the save, through the keyboard.</summary>
     public class TitleTests
     {
         [Fact]
